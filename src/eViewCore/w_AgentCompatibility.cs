@@ -1,0 +1,32 @@
+namespace pl.elmetix.eViewCore
+{
+    /// <summary>
+    /// These are byte codes with explicit values, so reordering members keeps their numbers.
+    /// </summary>
+    public enum RemoteSystemAction : byte
+    {
+        RebootNow = 1,
+        ConsoleAdmin = 2,
+        ExploreC = 3,
+        ExploreIntel = 4,
+        ExploreSys = 5,
+        CmdSys = 6,
+        CmdIntel = 7,
+        CmdC = 8,
+        CleanTempAdmin = 9
+    }
+
+    /// <summary>
+    /// This enum steps by tens, so its values do not match RemoteSystemAction.
+    /// </summary>
+    public enum SvcInteractiveProcessAction : byte
+    {
+        ExplorerC = 1,
+        ExplorerIntel = 2,
+        ExplorerSys = 3,
+        AdminConsoleC = 10,
+        AdminConsoleIntel = 11,
+        AdminConsoleSys = 12,
+        CleanTempAdmin = 20
+    }
+}

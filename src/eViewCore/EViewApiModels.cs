@@ -281,3 +281,74 @@ public sealed class EViewApiOkResponse
 {
     public bool Ok { get; set; }
 }
+
+public sealed class EViewApiUserDto
+{
+    public long Id { get; set; }
+    public string Email { get; set; } = "";
+    public string DisplayName { get; set; } = "";
+    /// <summary>
+    /// One of the EViewUserLevel codes.
+    /// </summary>
+    public int Level { get; set; }
+}
+
+public sealed class EViewApiAdminUserDto
+{
+    public long Id { get; set; }
+    public string Email { get; set; } = "";
+    public string DisplayName { get; set; } = "";
+    public int Level { get; set; }
+    public DateTime? LastLoginUtc { get; set; }
+}
+
+public sealed class EViewApiAdminMachinesResponse
+{
+    public bool Ok { get; set; }
+    public int Total { get; set; }
+    public List<EViewApiAdminMachineDto> Machines { get; set; } = [];
+}
+
+/// <summary>
+/// What an update file carries: the fields UpdateIntegrity signs, plus its download id.
+/// </summary>
+public sealed class EViewApiUpdateFileDto
+{
+    public long Id { get; set; }
+    public string Channel { get; set; } = "";
+    public int UpdateType { get; set; }
+    public string AppKind { get; set; } = "";
+    public string FileName { get; set; } = "";
+    public string Version { get; set; } = "";
+    public long SizeBytes { get; set; }
+    public string Sha256 { get; set; } = "";
+    public string Signature { get; set; } = "";
+}
+
+public sealed class EViewApiHealthResponse
+{
+    public bool Ok { get; set; }
+    public string Version { get; set; } = "";
+    public DateTime ServerUtc { get; set; }
+}
+
+public sealed class EViewApiPasswordLoginRequest
+{
+    public string Email { get; set; } = "";
+    public string Password { get; set; } = "";
+    public string DeviceId { get; set; } = "";
+}
+
+public sealed class EViewApiServiceActionConsumeRequest
+{
+    public string Token { get; set; } = "";
+    public string MachineId { get; set; } = "";
+    public int Action { get; set; }
+}
+
+public sealed class EViewApiErrorResponse
+{
+    public bool Ok { get; set; }
+    public string Error { get; set; } = "";
+    public string Code { get; set; } = "";
+}

@@ -15,18 +15,4 @@ namespace pl.elmetix.eViewCore
         CmdC = 8,
         CleanTempAdmin = 9
     }
-
-    /// <summary>
-    /// This enum steps by tens, so its values do not match RemoteSystemAction.
-    /// </summary>
-    public enum SvcInteractiveProcessAction : byte
-    {
-        ExplorerC = 1,
-        ExplorerIntel = 2,
-        ExplorerSys = 3,
-        AdminConsoleC = 10,
-        AdminConsoleIntel = 11,
-        AdminConsoleSys = 12,
-        CleanTempAdmin = 20
-    }
 }

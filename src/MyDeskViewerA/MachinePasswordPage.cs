@@ -18,6 +18,46 @@ internal sealed class MachinePasswordPage : ContentPage
 
     private bool closing;
 
+    public MachinePasswordPage()
+    {
+        Title = "Machine password";
+        passwordEntry = new Entry { Placeholder = "New password", IsPassword = true, MaxLength = 128 };
+        confirmEntry = new Entry { Placeholder = "Confirm password", IsPassword = true, MaxLength = 128 };
+        statusLabel = new Label { TextColor = Color.FromArgb("#A12622") };
+
+        var showPasswordCheckBox = new CheckBox();
+        showPasswordCheckBox.CheckedChanged += ShowPasswordCheckBox_CheckedChanged;
+        var saveButton = new Button { Text = "Save" };
+        saveButton.Clicked += SaveButton_Clicked;
+        var cancelButton = new Button { Text = "Cancel" };
+        cancelButton.Clicked += CancelButton_Clicked;
+
+        var cardTap = new TapGestureRecognizer();
+        cardTap.Tapped += Card_Tapped;
+        var card = new Border
+        {
+            Padding = 16,
+            Margin = 20,
+            VerticalOptions = LayoutOptions.Center,
+            Content = new VerticalStackLayout
+            {
+                Spacing = 10,
+                Children =
+                {
+                    new Label { Text = "Machine password", FontSize = 18, FontAttributes = FontAttributes.Bold },
+                    new Label { Text = "Viewers must enter this password before they can connect to this phone." },
+                    passwordEntry,
+                    confirmEntry,
+                    new HorizontalStackLayout { Children = { showPasswordCheckBox, new Label { Text = "Show password", VerticalOptions = LayoutOptions.Center } } },
+                    statusLabel,
+                    new HorizontalStackLayout { Spacing = 10, Children = { saveButton, cancelButton } }
+                }
+            }
+        };
+        card.GestureRecognizers.Add(cardTap);
+        Content = card;
+    }
+
     public static async Task<string?> ShowAsync(Page owner)
     {
         var page = new MachinePasswordPage();

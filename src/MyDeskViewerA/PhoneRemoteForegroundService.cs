@@ -12,6 +12,8 @@ using Android.Media.Projection;
 using Android.OS;
 using Android.Util;
 using elmetix;
+using Environment = System.Environment;
+using Image = Android.Media.Image;
 
 namespace pl.elmetix.MyDeskViewerA;
 

@@ -57,6 +57,108 @@ namespace pl.elmetix.MyDeskViewerA
         private IncomingTransfer _incoming;
         private long _lastProgressUiTick;
 
+        public SessionFileTransferPanel(eViewClientService svc)
+        {
+            _svc = svc;
+            _phoneStorage = new DeviceFileStorage();
+            _phoneStorage.RootChanged += PhoneStorage_RootChanged;
+            // Packets arrive on the connection's reader; the panel handles them on the UI thread,
+            // one at a time and in order.
+            _svc.OnFileManagerPacket += packet => MainThread.InvokeOnMainThreadAsync(() => HandlePacketAsync(packet));
+
+            _phoneButton = SmallButton("Phone");
+            _phoneButton.Clicked += PhoneButton_Clicked;
+            _remoteButton = SmallButton("Remote");
+            _remoteButton.Clicked += RemoteButton_Clicked;
+            _chooseRootButton = SmallButton("PA");
+            _chooseRootButton.Clicked += ChooseRootButton_Clicked;
+            MakeTopButtonLarger(_phoneButton, 64);
+            MakeTopButtonLarger(_remoteButton, 64);
+            var upButton = SmallButton("Up");
+            upButton.Clicked += UpButton_Clicked;
+            var openButton = SmallButton("Open");
+            openButton.Clicked += OpenButton_Clicked;
+            var refreshButton = SmallButton("Refresh");
+            refreshButton.Clicked += RefreshButton_Clicked;
+            var closeButton = SmallButton("Close");
+            closeButton.Clicked += CloseButton_Clicked;
+
+            _sendButton = SmallButton("Send to Remote");
+            _sendButton.Clicked += SendButton_Clicked;
+            _receiveButton = SmallButton("Receive to Phone");
+            _receiveButton.Clicked += ReceiveButton_Clicked;
+            _cancelButton = SmallButton("Cancel");
+            _cancelButton.Clicked += CancelButton_Clicked;
+
+            _pathLabel = new Label { FontSize = 10, TextColor = Colors.White, LineBreakMode = LineBreakMode.MiddleTruncation };
+            _statusLabel = new Label { FontSize = 10, TextColor = Colors.White };
+            _progress = new ProgressBar { Progress = 0 };
+
+            _list = new CollectionView
+            {
+                ItemsSource = _rows,
+                SelectionMode = SelectionMode.Single,
+                ItemTemplate = new DataTemplate(() =>
+                {
+                    var name = new Label { FontSize = 11, TextColor = Colors.White };
+                    name.SetBinding(Label.TextProperty, nameof(BrowserRow.Name));
+                    var size = new Label { FontSize = 10, TextColor = Colors.LightGray, HorizontalTextAlignment = TextAlignment.End };
+                    size.SetBinding(Label.TextProperty, nameof(BrowserRow.SizeText));
+                    var row = new Grid { ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }, Padding = new Thickness(6, 4) };
+                    Add(row, name, 0);
+                    Add(row, size, 1);
+                    // One tap selects a row, two taps open a folder.
+                    var select = new TapGestureRecognizer();
+                    select.Tapped += (s, e) => { if (row.BindingContext is BrowserRow r) SelectRow(r); };
+                    var open = new TapGestureRecognizer { NumberOfTapsRequired = 2 };
+                    open.Tapped += async (s, e) => { if (row.BindingContext is BrowserRow r) await OpenRowAsync(r, "DoubleTap"); };
+                    row.GestureRecognizers.Add(select);
+                    row.GestureRecognizers.Add(open);
+                    return row;
+                })
+            };
+            _list.SelectionChanged += List_SelectionChanged;
+
+            var top = new Grid { ColumnSpacing = 4 };
+            var topButtons = new View[] { _phoneButton, _remoteButton, _chooseRootButton, upButton, openButton, refreshButton, closeButton };
+            for (int i = 0; i < topButtons.Length; i++)
+            {
+                top.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
+                Add(top, topButtons[i], i);
+            }
+
+            var actions = new Grid { ColumnSpacing = 4, ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) } };
+            Add(actions, _sendButton, 0);
+            Add(actions, _receiveButton, 1);
+            Add(actions, _cancelButton, 2);
+
+            var layout = new Grid
+            {
+                Padding = 6,
+                RowSpacing = 4,
+                BackgroundColor = Color.FromArgb("#EE181818"),
+                RowDefinitions =
+                {
+                    new RowDefinition(GridLength.Auto),
+                    new RowDefinition(GridLength.Auto),
+                    new RowDefinition(GridLength.Star),
+                    new RowDefinition(GridLength.Auto),
+                    new RowDefinition(GridLength.Auto),
+                    new RowDefinition(GridLength.Auto)
+                }
+            };
+            layout.Add(top, 0, 0);
+            layout.Add(_pathLabel, 0, 1);
+            layout.Add(_list, 0, 2);
+            layout.Add(actions, 0, 3);
+            layout.Add(_progress, 0, 4);
+            layout.Add(_statusLabel, 0, 5);
+
+            Content = layout;
+            IsVisible = false;
+            UpdateSideButtons();
+        }
+
         public async Task ShowAsync()
         {
             IsVisible = true;

@@ -286,6 +286,127 @@ public sealed partial class SessionPage : ContentPage
     }
 
     /// <summary>
+    /// Each session page has its own connection. The page shows the canvas with the cursor overlay,
+    /// the status lines on top, the toolbar at the bottom, and the file panel and desktop-switch
+    /// overlay above them; the session starts in OnAppearing.
+    /// </summary>
+    public SessionPage(string host, int port, string clientName, int targetId, string targetDeviceId, string targetName, string targetRemote, string targetLogin, string accessPassword)
+    {
+        InitializeComponent();
+
+        _host = (host ?? "").Trim();
+        _port = port;
+        _clientName = clientName ?? "";
+        _targetId = targetId;
+        _targetDeviceId = (targetDeviceId ?? "").Trim();
+        _targetName = string.IsNullOrWhiteSpace(targetName) ? (_targetDeviceId.Length > 0 ? _targetDeviceId : "id-" + targetId) : targetName.Trim();
+        _targetRemote = targetRemote ?? "";
+        _targetLogin = targetLogin ?? "";
+        _accessPassword = accessPassword ?? "";
+        _lastObservedTargetLogin = _targetLogin;
+
+        _svc = new eViewClientService();
+        _inputLock = new SemaphoreSlim(1, 1);
+        _jpegQuality = LoadJpegQuality();
+
+        _canvas = new SessionCanvas();
+        _canvas.SizeChanged += Canvas_SizeChanged;
+        _cursor = new GraphicsView { Drawable = new MouseCursorDrawable(), IsVisible = false, InputTransparent = true };
+        _viewLayer = new AbsoluteLayout();
+        AbsoluteLayout.SetLayoutFlags(_canvas, Microsoft.Maui.Layouts.AbsoluteLayoutFlags.All);
+        AbsoluteLayout.SetLayoutBounds(_canvas, new Rect(0, 0, 1, 1));
+        _viewLayer.Children.Add(_canvas);
+        _viewLayer.Children.Add(_cursor);
+
+        _kbEntry = new Entry { Opacity = 0.01, HeightRequest = 1, WidthRequest = 1, Keyboard = Microsoft.Maui.Keyboard.Text, IsSpellCheckEnabled = false, IsTextPredictionEnabled = false };
+        _kbEntry.TextChanged += OnKbTextChanged;
+        _kbEntry.Completed += OnKbCompleted;
+        _kbEntry.Focused += KbEntry_Focused;
+        _kbEntry.Unfocused += KbEntry_Unfocused;
+
+        _status = new Label { FontSize = 11, TextColor = Colors.White, BackgroundColor = Color.FromArgb("#88000000"), Padding = new Thickness(6, 2), Text = "Connecting to " + _targetName };
+        _captureStatus = new Label { FontSize = 9, TextColor = Colors.LightGray, BackgroundColor = Color.FromArgb("#88000000"), Padding = new Thickness(6, 1) };
+
+        _keyboardButton = CreateToolbarButton("Keyboard");
+        _keyboardButton.Clicked += KeyboardButton_Clicked;
+        var clipboardButton = CreateToolbarButton("Get clipboard");
+        clipboardButton.Clicked += ClipboardButton_Clicked;
+        _refreshButton = CreateToolbarButton("Refresh screen");
+        _refreshButton.Clicked += RefreshButton_Clicked;
+        var enterButton = CreateToolbarButton("Enter");
+        enterButton.Clicked += EnterButton_Clicked;
+        _qualityButton = CreateToolbarButton("Q");
+        _qualityButton.Clicked += QualityButton_Clicked;
+        var filesButton = CreateToolbarButton("Files");
+        filesButton.Clicked += FilesButton_Clicked;
+        var closeButton = CreateToolbarButton("X");
+        closeButton.Clicked += CloseButton_Clicked;
+
+        var rebootButton = CreateAdminToolbarButton(RemoteAdminProtocol.RebootLabel);
+        rebootButton.Clicked += RebootButton_Clicked;
+        _blockInputButton = CreateAdminToolbarButton(RemoteAdminProtocol.BlockLabel);
+        _blockInputButton.Clicked += BlockInputButton_Clicked;
+        var consoleButton = CreateAdminToolbarButton(RemoteAdminProtocol.ConsoleAdminLabel);
+        consoleButton.Clicked += ConsoleButton_Clicked;
+        var toolsButton = CreateAdminToolbarButton(RemoteAdminProtocol.ToolsLabel);
+        toolsButton.Clicked += ToolsButton_Clicked;
+
+        _toolbar = new Grid { RowSpacing = 2, BackgroundColor = Color.FromArgb("#CC101010"), Padding = new Thickness(2) };
+        _toolbar.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        _toolbar.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+        var mainButtons = new[] { _keyboardButton, clipboardButton, _refreshButton, enterButton, _qualityButton, filesButton, closeButton };
+        for (int i = 0; i < mainButtons.Length; i++)
+        {
+            _toolbar.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+            AddToolbarButton(_toolbar, mainButtons[i], i);
+        }
+        var adminRow = new Grid { ColumnSpacing = 2 };
+        var adminButtons = new[] { rebootButton, _blockInputButton, consoleButton, toolsButton };
+        for (int i = 0; i < adminButtons.Length; i++)
+        {
+            adminRow.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+            AddCompactToolbarButton(adminRow, adminButtons[i], i);
+        }
+        Grid.SetRow(adminRow, 1);
+        Grid.SetColumnSpan(adminRow, mainButtons.Length);
+        _toolbar.Children.Add(adminRow);
+        _toolbar.SizeChanged += KeyboardViewport_SizeChanged;
+
+        _fileTransferPanel = new SessionFileTransferPanel(_svc);
+
+        _desktopSwitchOverlayText = new Label { TextColor = Colors.White, FontSize = 16, HorizontalTextAlignment = TextAlignment.Center, VerticalOptions = LayoutOptions.Center };
+        _desktopSwitchOverlay = new Grid { IsVisible = false, BackgroundColor = Color.FromArgb("#CC000000"), Children = { _desktopSwitchOverlayText } };
+
+        _rootAbs = new AbsoluteLayout { BackgroundColor = Colors.Black };
+        void Place(View view, Rect bounds, Microsoft.Maui.Layouts.AbsoluteLayoutFlags flags)
+        {
+            AbsoluteLayout.SetLayoutFlags(view, flags);
+            AbsoluteLayout.SetLayoutBounds(view, bounds);
+            _rootAbs.Children.Add(view);
+        }
+        Place(_viewLayer, new Rect(0, 0, 1, 1), Microsoft.Maui.Layouts.AbsoluteLayoutFlags.All);
+        Place(_kbEntry, new Rect(0, 0, 1, 1), Microsoft.Maui.Layouts.AbsoluteLayoutFlags.None);
+        Place(_status, new Rect(0, 0, 1, AbsoluteLayout.AutoSize), Microsoft.Maui.Layouts.AbsoluteLayoutFlags.WidthProportional);
+        Place(_captureStatus, new Rect(0, 22, 1, AbsoluteLayout.AutoSize), Microsoft.Maui.Layouts.AbsoluteLayoutFlags.WidthProportional);
+        Place(_toolbar, new Rect(0, 1, 1, AbsoluteLayout.AutoSize), Microsoft.Maui.Layouts.AbsoluteLayoutFlags.PositionProportional | Microsoft.Maui.Layouts.AbsoluteLayoutFlags.WidthProportional);
+        Place(_fileTransferPanel, new Rect(0, 0, 1, 0.8), Microsoft.Maui.Layouts.AbsoluteLayoutFlags.All);
+        Place(_desktopSwitchOverlay, new Rect(0, 0, 1, 1), Microsoft.Maui.Layouts.AbsoluteLayoutFlags.All);
+        Content = _rootAbs;
+
+        _frameWatchdog = Dispatcher.CreateTimer();
+        _frameWatchdog.Interval = TimeSpan.FromSeconds(2);
+        _frameWatchdog.Tick += FrameWatchdog_Tick;
+        _clipboardTimer = Dispatcher.CreateTimer();
+        _clipboardTimer.Interval = TimeSpan.FromMilliseconds(ClipboardIntervalMs);
+        _clipboardTimer.Tick += ClipboardTimer_Tick;
+
+        UpdateQualityUi();
+        UpdateBlockInputButton();
+        UpdateBottomStatus();
+        WireEvents();
+    }
+
+    /// <summary>
     /// Single-character labels get a bigger bold font and a 42 px width. Longer labels get 7.5 pt
     /// text and either a fixed width per known label or 52 px.
     /// </summary>
@@ -951,7 +1072,7 @@ public sealed partial class SessionPage : ContentPage
             if (_viewW <= 1 || _viewH <= 1)
                 return;
 
-            if (kind == CanvasTouchKind.Started)
+            if (kind == CanvasTouchKind.Pressed)
             {
                 _tpDown = true;
                 _tpMoved = false;

@@ -52,6 +52,50 @@ public sealed class loginMe : ContentPage
     public string AuthenticatedEmail { get; private set; } = "";
     public string AuthenticatedDisplayName { get; private set; } = "";
 
+    public loginMe()
+    {
+        Title = "Sign in";
+        lifetimeCancellationTokenSource = new CancellationTokenSource();
+        completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        statusLabel = new Label { Text = "Sign in to MyDeskViewer", FontSize = 18, FontAttributes = FontAttributes.Bold };
+        detailsLabel = new Label { Text = "Use your Google account, or the email and password of your MyDeskViewer account." };
+        activityIndicator = new ActivityIndicator { IsVisible = false, IsRunning = false };
+
+        signInButton = new Button { Text = "Continue with Google" };
+        signInButton.Clicked += SignInButton_Clicked;
+
+        emailEntry = new Entry { Placeholder = "Email", Keyboard = Keyboard.Email, MaxLength = 320 };
+        passwordEntry = new Entry { Placeholder = "Password", IsPassword = true, MaxLength = 128 };
+        passwordEntry.Completed += PasswordEntry_Completed;
+
+        passwordSignInButton = new Button { Text = "Sign in with password" };
+        passwordSignInButton.Clicked += PasswordSignInButton_Clicked;
+
+        cancelButton = new Button { Text = "Cancel" };
+        cancelButton.Clicked += CancelButton_Clicked;
+
+        Content = new ScrollView
+        {
+            Content = new VerticalStackLayout
+            {
+                Padding = 20,
+                Spacing = 12,
+                Children =
+                {
+                    statusLabel,
+                    detailsLabel,
+                    activityIndicator,
+                    signInButton,
+                    emailEntry,
+                    passwordEntry,
+                    passwordSignInButton,
+                    cancelButton
+                }
+            }
+        };
+    }
+
     public static async Task<loginMe> ShowAsync(Page owner)
     {
         ArgumentNullException.ThrowIfNull(owner);
@@ -282,13 +326,13 @@ public sealed class loginMe : ContentPage
         {
             // Only these statuses show the server's message. Any other status gets a fixed generic
             // text.
-            var message = exception.Status is 400 or 401 or 403 or 429
-                ? exception.PublicMessage
+            var message = (int)exception.StatusCode is 400 or 401 or 403 or 429
+                ? exception.Message
                 : "MyDeskViewer could not sign in with this email and password.";
 
             await LogAsync(
                 nameof(PasswordSignInAsync),
-                "Password sign-in failed. status=" + exception.Status + "; publicMessage=" + exception.PublicMessage + "; exception=" + BuildExceptionDetails(exception));
+                "Password sign-in failed. status=" + (int)exception.StatusCode + "; publicMessage=" + exception.Message + "; exception=" + BuildExceptionDetails(exception));
 
             SetError(message);
         }

@@ -304,6 +304,7 @@ public sealed partial class SessionPage : ContentPage
         _targetLogin = targetLogin ?? "";
         _accessPassword = accessPassword ?? "";
         _lastObservedTargetLogin = _targetLogin;
+        ResetDesktopSwitchSessionAcceptedSignal();
 
         _svc = new eViewClientService();
         _inputLock = new SemaphoreSlim(1, 1);

@@ -327,8 +327,7 @@ public sealed class PhoneHost : IDisposable
         // The phone lays each page out at its screen size, so sizes and SizeChanged reach the app.
         var width = Android.Device.ScreenWidth / PhoneDisplay.Density;
         var height = Android.Device.ScreenHeight / PhoneDisplay.Density;
-        ((IView)page).Measure(width, height);
-        ((IView)page).Arrange(new Rect(0, 0, width, height));
+        LayOut(page, width, height);
 
         if (page.IsPlatformEnabled) return;
         page.IsPlatformEnabled = true;
@@ -336,6 +335,23 @@ public sealed class PhoneHost : IDisposable
         var copy = pending.ToList();
         pending.Clear();
         foreach (var action in copy) action();
+    }
+
+    /// <summary>
+    /// Without platform views nothing runs MAUI's layout pass, so the phone runs it down the tree.
+    /// </summary>
+    private static void LayOut(IView view, double width, double height)
+    {
+        view.Measure(width, height);
+        view.Arrange(new Rect(view.Frame.X, view.Frame.Y, width, height));
+        if (view is ICrossPlatformLayout layout)
+        {
+            layout.CrossPlatformMeasure(width, height);
+            layout.CrossPlatformArrange(new Rect(0, 0, width, height));
+        }
+        foreach (var child in ((IVisualTreeElement)view).GetVisualChildren().OfType<IView>())
+            if (child.Frame.Width > 0 && child.Frame.Height > 0)
+                LayOut(child, child.Frame.Width, child.Frame.Height);
     }
 
     /// <summary>Takes the window's alerts, action sheets and prompts, and keeps the open one until answered.</summary>

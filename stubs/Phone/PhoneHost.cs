@@ -77,6 +77,7 @@ public sealed class PhoneHost : IDisposable
             case "touch": return _ui.Run(() => Task.FromResult(Touch(rest)));
             case "shot": return _ui.Run(() => Task.FromResult(Shot(rest)));
             case "wait": Wait(int.TryParse(rest, out var ms) ? ms : 500); return "";
+            case "waitfor": return WaitFor(rest) ? "" : "timeout waiting for: " + rest;
             case "": return "";
             default: return "unknown command: " + command;
         }

@@ -556,7 +556,8 @@ namespace pl.elmetix.MyDeskViewerA
         /// </summary>
         private void GroupHeader_Tapped(object? sender, TappedEventArgs e)
         {
-            if (sender is not TapGestureRecognizer gesture || gesture.CommandParameter is not PeerGroup group)
+            // Tapped is raised with the tapped view as sender; the group comes as the parameter.
+            if (e.Parameter is not PeerGroup group)
                 return;
 
             group.IsCollapsed = !group.IsCollapsed;

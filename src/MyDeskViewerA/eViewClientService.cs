@@ -168,7 +168,9 @@ public sealed class eViewClientService
         OnStatus?.Invoke(targetId > 0 ? $"CONNECT {targetId}" : $"CONNECT_DEVICEID {_lastTargetDeviceId}");
         var reply = NewReply(ref _connectReply);
         await SendAsync(command);
-        await reply.Task.WaitAsync(TimeSpan.FromMilliseconds(ReplyTimeoutMs));
+        var answer = await reply.Task.WaitAsync(TimeSpan.FromMilliseconds(ReplyTimeoutMs));
+        if (answer.StartsWith("ERROR ", StringComparison.Ordinal))
+            throw new InvalidOperationException(answer[6..]);
     }
 
     public Task RetryCurrentConnectAsync(string from)
@@ -321,8 +323,8 @@ public sealed class eViewClientService
                     _ = Task.Run(passwordHandler);
                 break;
             case "ERROR":
-                Complete(ref _connectReply, "ERROR");
                 OnStatus?.Invoke(string.Join(' ', words.Skip(1)));
+                Complete(ref _connectReply, string.Join(' ', words));
                 break;
             case "CLOSE":
                 CurrentSid = 0;

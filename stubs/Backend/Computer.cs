@@ -15,11 +15,10 @@ namespace Backend;
 public sealed class SimulatedComputer(SimulatedComputerSeed seed, string host, int port)
 {
     private readonly object _lock = new();
-    private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly string _secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     private readonly StringBuilder _text = new();
     private readonly List<(int X, int Y, bool Right)> _clicks = new();
-    private Stream _stream;
+    private RelayServer.Connection _connection;
     private SKBitmap _lastSent;
     private int _sid;
     private int _cursorX;
@@ -57,7 +56,7 @@ public sealed class SimulatedComputer(SimulatedComputerSeed seed, string host, i
         await tcp.ConnectAsync(host, port, ct);
         await using var ssl = new SslStream(tcp.GetStream(), false);
         await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "localhost" }, ct);
-        _stream = ssl;
+        _connection = new RelayServer.Connection(ssl, "");
         await SendAsync($"REGISTER role=sender id={seed.MachineId} name={seed.Name} login={seed.Login} w={seed.Width} h={seed.Height} secret={_secret}");
         while (!ct.IsCancellationRequested)
         {
@@ -306,24 +305,5 @@ public sealed class SimulatedComputer(SimulatedComputerSeed seed, string host, i
         return data.ToArray();
     }
 
-    private async Task SendAsync(string line, byte[] body = null)
-    {
-        var stream = _stream;
-        if (stream == null) return;
-        var head = Encoding.UTF8.GetBytes(line + "\n");
-        var frame = new byte[4 + head.Length + (body?.Length ?? 0)];
-        BinaryPrimitives.WriteInt32BigEndian(frame, frame.Length - 4);
-        head.CopyTo(frame, 4);
-        body?.CopyTo(frame, 4 + head.Length);
-        await _sendLock.WaitAsync();
-        try
-        {
-            await stream.WriteAsync(frame);
-            await stream.FlushAsync();
-        }
-        finally
-        {
-            _sendLock.Release();
-        }
-    }
+    private Task SendAsync(string line, byte[] body = null) => _connection?.SendAsync(line, body) ?? Task.CompletedTask;
 }

@@ -241,6 +241,12 @@ public sealed class PhoneHost : IDisposable
             .Where(e => !string.IsNullOrEmpty(e.Placeholder) && (rest == e.Placeholder || rest.StartsWith(e.Placeholder + " ", StringComparison.Ordinal)))
             .OrderByDescending(e => e.Placeholder.Length)
             .FirstOrDefault();
+        if (entry == null && !complete && Elements(TopPage).OfType<Entry>().FirstOrDefault(e => e.IsFocused) is { } focused)
+        {
+            // Typing on the keyboard goes to the entry that has the focus.
+            focused.Text = (focused.Text ?? "") + rest;
+            return "";
+        }
         if (entry == null) return "no such field: " + rest;
         if (complete)
         {
@@ -329,6 +335,11 @@ public sealed class PhoneHost : IDisposable
         var width = Android.Device.ScreenWidth / PhoneDisplay.Density;
         var height = Android.Device.ScreenHeight / PhoneDisplay.Density;
         LayOut(page, width, height);
+        foreach (var view in Descendants(page).OfType<VisualElement>())
+        {
+            view.FocusChangeRequested -= OnFocusChangeRequested;
+            view.FocusChangeRequested += OnFocusChangeRequested;
+        }
 
         if (page.IsPlatformEnabled) return;
         page.IsPlatformEnabled = true;
@@ -336,6 +347,20 @@ public sealed class PhoneHost : IDisposable
         var copy = pending.ToList();
         pending.Clear();
         foreach (var action in copy) action();
+    }
+
+    private static IEnumerable<Element> Descendants(Element root)
+        => new[] { root }.Concat(((IVisualTreeElement)root).GetVisualChildren().OfType<Element>().SelectMany(Descendants));
+
+    /// <summary>The phone's keyboard focus: one view at a time, moved by Focus() and Unfocus().</summary>
+    private static void OnFocusChangeRequested(object sender, VisualElement.FocusRequestArgs request)
+    {
+        var view = (VisualElement)sender;
+        if (request.Focus && view.Window?.Page is { } root)
+            foreach (var other in Descendants(root).Concat(view.Window.Navigation.ModalStack.SelectMany(Descendants)).OfType<VisualElement>())
+                if (other != view && other.IsFocused) ((IView)other).IsFocused = false;
+        ((IView)view).IsFocused = request.Focus;
+        request.Result = true;
     }
 
     /// <summary>

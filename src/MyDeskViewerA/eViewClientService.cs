@@ -151,8 +151,8 @@ public sealed class eViewClientService
     }
 
     /// <summary>
-    /// Opens a session to a computer by its server ID, or by its machine ID when the server ID is
-    /// not known. The server's answer arrives as events (session accepted, password required, or a
+    /// Opens a session to a computer by its machine ID, or by its server ID when no machine ID is
+    /// known. The server's answer arrives as events (session accepted, password required, or a
     /// status text).
     /// </summary>
     public async Task ConnectAndStartAsync(string host, int port, string clientName, int targetId, string targetDeviceId, string from = "")
@@ -162,10 +162,13 @@ public sealed class eViewClientService
         var display = DeviceDisplay.Current.MainDisplayInfo;
         await ConnectControlAsync(host, port, clientName, (int)display.Width, (int)display.Height, from);
 
-        var command = targetId > 0
-            ? ControlFrame.Line("CONNECT", targetId.ToString())
-            : ControlFrame.Line("CONNECT_DEVICEID", _lastTargetDeviceId.Trim().ToLowerInvariant());
-        OnStatus?.Invoke(targetId > 0 ? $"CONNECT {targetId}" : $"CONNECT_DEVICEID {_lastTargetDeviceId}");
+        // The machine ID stays the same when the computer registers again (after a reboot or a
+        // desktop switch), so it is preferred to the server ID whenever it is known.
+        var byMachineId = _lastTargetDeviceId.Trim().Length > 0 || targetId <= 0;
+        var command = byMachineId
+            ? ControlFrame.Line("CONNECT_DEVICEID", _lastTargetDeviceId.Trim().ToLowerInvariant())
+            : ControlFrame.Line("CONNECT", targetId.ToString());
+        OnStatus?.Invoke(byMachineId ? $"CONNECT_DEVICEID {_lastTargetDeviceId}" : $"CONNECT {targetId}");
         var reply = NewReply(ref _connectReply);
         await SendAsync(command);
         var answer = await reply.Task.WaitAsync(TimeSpan.FromMilliseconds(ReplyTimeoutMs));

@@ -12,8 +12,10 @@ using SkiaSharp;
 
 namespace Backend;
 
-public sealed class SimulatedComputer(SimulatedComputerSeed seed, string host, int port)
+public sealed partial class SimulatedComputer(SimulatedComputerSeed seed, string host, int port)
 {
+    private const int RebootMilliseconds = 4000;
+    private long _rebootUntilTick;
     private readonly object _lock = new();
     private readonly string _secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     private readonly StringBuilder _text = new();
@@ -35,8 +37,12 @@ public sealed class SimulatedComputer(SimulatedComputerSeed seed, string host, i
 
     public async Task RunAsync(CancellationToken ct)
     {
+        PrepareDrives();
         while (!ct.IsCancellationRequested)
         {
+            var rebooting = _rebootUntilTick - Environment.TickCount64;
+            if (rebooting > 0)
+                await Task.Delay((int)rebooting, ct);
             try
             {
                 await RunOnceAsync(ct);
@@ -72,6 +78,8 @@ public sealed class SimulatedComputer(SimulatedComputerSeed seed, string host, i
         switch (words[0])
         {
             case "REGISTERED":
+                if (Interlocked.Exchange(ref _rebootUntilTick, 0) > 0)
+                    lock (_lock) _status = "Restarted, user signed in again";
                 Note("online as server id " + Int(1));
                 break;
             case "SESSION":
@@ -113,7 +121,13 @@ public sealed class SimulatedComputer(SimulatedComputerSeed seed, string host, i
                 await SendAsync("CLIPBOARD", Encoding.UTF8.GetBytes(_clipboard));
                 break;
             case RemoteAdminProtocol.ReliableRelayCommand:
-                await HandleControlPacketAsync(body);
+                if (body.Length >= 2 && body[0] == RemoteAdminProtocol.SystemActionPacketType && RemoteAdminProtocol.TryReadSystemAction(body, 1, out var action))
+                    await RunSystemActionAsync(action);
+                else
+                    await HandleControlPacketAsync(body);
+                break;
+            case "FM":
+                await HandleFileManagerAsync(body);
                 break;
         }
     }

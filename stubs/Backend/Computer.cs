@@ -33,6 +33,10 @@ public sealed partial class SimulatedComputer(SimulatedComputerSeed seed, string
     private string _status = "Ready";
 
     public string MachineId => seed.MachineId;
+    public string TypedText { get { lock (_lock) return _text.ToString(); } }
+    public bool InputBlocked { get { lock (_lock) return _inputBlocked; } }
+    /// <summary>The computer's clipboard, as a user there would copy text.</summary>
+    public string ClipboardText { get => _clipboard; set => _clipboard = value ?? ""; }
     public List<string> Log { get; } = new();
 
     public async Task RunAsync(CancellationToken ct)
@@ -79,7 +83,7 @@ public sealed partial class SimulatedComputer(SimulatedComputerSeed seed, string
         {
             case "REGISTERED":
                 if (Interlocked.Exchange(ref _rebootUntilTick, 0) > 0)
-                    lock (_lock) _status = "Restarted, user signed in again";
+                    SetStatus("Restarted, user signed in again");
                 Note("online as server id " + Int(1));
                 break;
             case "SESSION":

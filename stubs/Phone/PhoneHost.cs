@@ -78,6 +78,7 @@ public sealed class PhoneHost : IDisposable
             case "shot": return _ui.Run(() => Task.FromResult(Shot(rest)));
             case "wait": Wait(int.TryParse(rest, out var ms) ? ms : 500); return "";
             case "waitfor": return WaitFor(rest) ? "" : "timeout waiting for: " + rest;
+            case "clipboard": return _ui.Run(() => Clipboard(rest));
             case "": return "";
             default: return "unknown command: " + command;
         }
@@ -92,7 +93,7 @@ public sealed class PhoneHost : IDisposable
         while (Environment.TickCount64 < until)
         {
             if (Execute("screen").Contains(text, StringComparison.Ordinal)) return true;
-            Wait(100);
+            Wait(25);
         }
         return false;
     }
@@ -303,6 +304,17 @@ public sealed class PhoneHost : IDisposable
         activity?.DispatchKeyEvent(new KeyEvent(KeyEventActions.Down, keyCode));
         activity?.DispatchKeyEvent(new KeyEvent(KeyEventActions.Up, keyCode));
         return "";
+    }
+
+    /// <summary>"clipboard TEXT" copies text on the phone; "clipboard" shows what the clipboard holds.</summary>
+    private static async Task<string> Clipboard(string text)
+    {
+        if (text.Length > 0)
+        {
+            await Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.SetTextAsync(text);
+            return "";
+        }
+        return "clipboard: " + await Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.GetTextAsync();
     }
 
     private SKCanvasView Canvas() => Elements(TopPage).OfType<SKCanvasView>().FirstOrDefault();

@@ -62,3 +62,20 @@ public static class PhoneRun
         return dir?.FullName ?? throw new DirectoryNotFoundException("MyDeskViewer.sln not found.");
     }
 }
+
+public static class Wait
+{
+    public static bool Until(Func<bool> condition, int timeoutMs = 10000)
+    {
+        for (var waited = 0; waited < timeoutMs; waited += 50)
+        {
+            if (condition()) return true;
+            Thread.Sleep(50);
+        }
+        return condition();
+    }
+
+    /// <summary>Whether the computer logs the text within a few seconds (its packets may still be on their way).</summary>
+    public static bool Logged(SimulatedComputer computer, string text)
+        => Until(() => { lock (computer.Log) return computer.Log.Any(line => line.Contains(text, StringComparison.Ordinal)); }, 5000);
+}

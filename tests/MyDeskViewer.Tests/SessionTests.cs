@@ -16,21 +16,6 @@ public class SessionTests(BackendFixture backend)
         $"type Email {email}", $"type Password {password}", "tap Sign in with password", "waitfor Groups:"
     ];
 
-    private static bool Eventually(Func<bool> condition, int timeoutMs = 10000)
-    {
-        for (var waited = 0; waited < timeoutMs; waited += 50)
-        {
-            if (condition()) return true;
-            Thread.Sleep(50);
-        }
-        return condition();
-    }
-
-    private static bool Logged(Backend.SimulatedComputer computer, string text)
-    {
-        lock (computer.Log) return computer.Log.Any(line => line.Contains(text, StringComparison.Ordinal));
-    }
-
     [Fact]
     public void List_matches_live_computers_to_saved_ones_and_a_session_carries_input_both_ways()
     {
@@ -60,12 +45,12 @@ public class SessionTests(BackendFixture backend)
             Assert.Contains(Enumerable.Range(0, png.Height).Select(y => png.GetPixel(png.Width / 2, y)),
                 c => Math.Abs(c.Red - 0x0B) < 12 && Math.Abs(c.Green - 0x5C) < 12 && Math.Abs(c.Blue - 0x7A) < 12);
 
-        Assert.True(Logged(office, "Left click at"));
-        Assert.True(Logged(office, "Right click at"));
+        Assert.True(Wait.Logged(office, "Left click at"));
+        Assert.True(Wait.Logged(office, "Right click at"));
         Assert.EndsWith("hall\nW", office.TypedText);
-        Assert.True(Logged(office, "Full refresh #"));
-        Assert.True(Logged(office, "JPEG quality 40"));
-        Assert.True(Logged(office, "session closed: CloseButton"));
+        Assert.True(Wait.Logged(office, "Full refresh #"));
+        Assert.True(Wait.Logged(office, "JPEG quality 40"));
+        Assert.True(Wait.Logged(office, "session closed: CloseButton"));
     }
 
     [Fact]
@@ -98,14 +83,14 @@ public class SessionTests(BackendFixture backend)
 
         Assert.DoesNotContain("timeout waiting", output);
         Assert.Empty(Directory.GetFiles(office.TempFolder));
-        Assert.True(Logged(office, "Input blocked by viewer"));
+        Assert.True(Wait.Logged(office, "Input blocked by viewer"));
         Assert.Equal("from the phone", office.ClipboardText);
         Assert.Contains("clipboard: from the computer", output);
-        Assert.True(Logged(office, "is restarting"));
-        Assert.True(Logged(office, "Restarted"));
+        Assert.True(Wait.Logged(office, "is restarting"));
+        Assert.True(Wait.Logged(office, "Restarted"));
         Assert.True(office.Log.Count(l => l.Contains("opened by viewer")) >= sessionsBefore + 2);
         // Leaving the session unblocks the computer's input.
-        Assert.True(Eventually(() => !office.InputBlocked));
+        Assert.True(Wait.Until(() => !office.InputBlocked));
     }
 
     [Fact]
@@ -117,6 +102,6 @@ public class SessionTests(BackendFixture backend)
 
         Assert.DoesNotContain("timeout waiting", output);
         Assert.Equal("open-sesame", backend.Host.State.Seed.Peers.Single(p => p.UserId == 2 && p.MachineId == Lab).AccessPassword);
-        Assert.True(Logged(backend.Computer(Lab), "opened by viewer"));
+        Assert.True(Wait.Logged(backend.Computer(Lab), "opened by viewer"));
     }
 }

@@ -22,6 +22,9 @@ namespace pl.elmetix.MyDeskViewerA;
 ///   CLIPBOARD + UTF-8 text, CLIPBOARD_GET, REFRESH &lt;quality&gt;, QUALITY &lt;quality&gt;,
 ///   PROFILE + stream-profile packet, DESKTOP_SWITCH &lt;login&gt;,
 ///   ADMINBIN + RemoteAdminProtocol packet, FM + FileManagerProtocol transport envelope.
+/// Direct route: a sender may also listen at its Remote endpoint; there a viewer sends
+/// DIRECT &lt;viewer id&gt; and gets ACCEPTED &lt;sid&gt; or PASSWORD_REQUIRED, then the session runs over that
+/// connection; PROBE answers DIRECT_OK. A target once reached directly is tried directly first.
 /// Input packets (ADMINBIN): mouse move [20, x, y], mouse button [21, x, y, button, down],
 /// key [41, vk, down], text [40, UTF-8]; x, y and vk are 4-byte big-endian, button 1 left 2 right.
 /// </summary>
@@ -29,6 +32,7 @@ public sealed class eViewClientService
 {
     private const string LogPrefix = "eViewClientService.cs";
     private const int ReplyTimeoutMs = 12000;
+    private const int DirectTimeoutMs = 3000;
 
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly SemaphoreSlim _connectLock = new(1, 1);
@@ -36,6 +40,9 @@ public sealed class eViewClientService
     private readonly AndroidAdaptiveStreamQualityController _quality = new();
 
     private SecureTransportConnection? _conn;
+    private SecureTransportConnection? _direct;
+    private CancellationTokenSource? _directCts;
+    private SessionRouteMode _route;
     private CancellationTokenSource? _readCts;
     private TaskCompletionSource<int>? _registered;
     private TaskCompletionSource<List<PeerInfoDto>>? _list;
@@ -161,6 +168,14 @@ public sealed class eViewClientService
         _lastTargetDeviceId = targetDeviceId ?? "";
         var display = DeviceDisplay.Current.MainDisplayInfo;
         await ConnectControlAsync(host, port, clientName, (int)display.Width, (int)display.Height, from);
+        await CloseDirectAsync();
+        _route = SessionRouteMode.Pending;
+
+        // A target reached directly before is tried directly first; the relay is the fallback.
+        var routeKey = _lastTargetDeviceId.Trim().Length > 0 ? _lastTargetDeviceId.Trim() : targetId.ToString();
+        var endpoint = await FindDirectEndpointAsync(targetId, _lastTargetDeviceId.Trim());
+        if (endpoint.Length > 0 && SessionRouteHistory.IsKnownDirect(routeKey) && await TryDirectAsync(endpoint, routeKey))
+            return;
 
         // The machine ID stays the same when the computer registers again (after a reboot or a
         // desktop switch), so it is preferred to the server ID whenever it is known.
@@ -174,6 +189,118 @@ public sealed class eViewClientService
         var answer = await reply.Task.WaitAsync(TimeSpan.FromMilliseconds(ReplyTimeoutMs));
         if (answer.StartsWith("ERROR ", StringComparison.Ordinal))
             throw new InvalidOperationException(answer[6..]);
+        if (answer == "ACCEPTED" && endpoint.Length > 0 && !SessionRouteHistory.IsKnownDirect(routeKey))
+            _ = ProbeDirectAsync(endpoint, routeKey);
+    }
+
+    /// <summary>
+    /// The sender's own endpoint from the live list, where it may take direct connections.
+    /// </summary>
+    private async Task<string> FindDirectEndpointAsync(int targetId, string targetDeviceId)
+    {
+        var peers = await RequestListAsync();
+        var target = peers.FirstOrDefault(p => p.Role == "sender" &&
+            (targetDeviceId.Length > 0 ? string.Equals(p.DeviceId, targetDeviceId, StringComparison.OrdinalIgnoreCase) : p.Id == targetId));
+        return target?.Remote ?? "";
+    }
+
+    private static async Task<SecureTransportConnection> ConnectDirectAsync(string endpoint, CancellationToken ct)
+    {
+        var colon = endpoint.LastIndexOf(':');
+        return await SecureTransport.ConnectWithFallbackAsync(endpoint[..colon], int.Parse(endpoint[(colon + 1)..]), ct);
+    }
+
+    private async Task<bool> TryDirectAsync(string endpoint, string routeKey)
+    {
+        using var timeout = new CancellationTokenSource(DirectTimeoutMs);
+        SecureTransportConnection? conn = null;
+        try
+        {
+            conn = await ConnectDirectAsync(endpoint, timeout.Token);
+            await ControlFrame.WriteAsync(conn.Stream, ControlFrame.Line("DIRECT", MyId.ToString()), null, timeout.Token);
+            var reply = await ControlFrame.ReadAsync(conn.Stream, timeout.Token);
+            if (reply?.Words is not ["ACCEPTED", var sid, ..])
+                throw new IOException("Direct route refused: " + string.Join(' ', reply?.Words ?? []));
+
+            _direct = conn;
+            _directCts = new CancellationTokenSource();
+            var token = _directCts.Token;
+            _ = Task.Run(() => DirectReadLoopAsync(conn, token));
+            await AcceptSessionAsync(int.Parse(sid), SessionRouteMode.Direct, "P2P direct " + endpoint);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            if (conn != null && !ReferenceEquals(conn, _direct))
+                await DisposeAsync(conn);
+            await elog.log(LogPrefix, nameof(TryDirectAsync), $"Direct route to {endpoint} failed, using the relay: {ex.Message}");
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// After a relayed session starts, checks whether the target can be reached directly next time.
+    /// </summary>
+    private static async Task ProbeDirectAsync(string endpoint, string routeKey)
+    {
+        try
+        {
+            using var timeout = new CancellationTokenSource(DirectTimeoutMs);
+            var conn = await ConnectDirectAsync(endpoint, timeout.Token);
+            try
+            {
+                await ControlFrame.WriteAsync(conn.Stream, ControlFrame.Line("PROBE"), null, timeout.Token);
+                if ((await ControlFrame.ReadAsync(conn.Stream, timeout.Token))?.Words[0] == "DIRECT_OK")
+                    SessionRouteHistory.MarkKnownDirect(routeKey);
+            }
+            finally
+            {
+                await DisposeAsync(conn);
+            }
+        }
+        catch (Exception ex)
+        {
+            await elog.log(LogPrefix, nameof(ProbeDirectAsync), $"{endpoint} is not reachable directly: {ex.Message}");
+        }
+    }
+
+    private async Task DirectReadLoopAsync(SecureTransportConnection conn, CancellationToken ct)
+    {
+        var reason = "direct connection closed";
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                var frame = await ControlFrame.ReadAsync(conn.Stream, ct);
+                if (frame == null) break;
+                LastActivityTick = Environment.TickCount64;
+                await HandleAsync(frame.Value.Words, frame.Value.Body);
+            }
+        }
+        catch (Exception ex) when (!ct.IsCancellationRequested)
+        {
+            reason = ex.Message;
+        }
+        catch
+        {
+            return;
+        }
+
+        if (ct.IsCancellationRequested || !ReferenceEquals(Interlocked.CompareExchange(ref _direct, null, conn), conn))
+            return;
+        await DisposeAsync(conn);
+        if (CurrentSid > 0)
+        {
+            CurrentSid = 0;
+            StopQualitySampling();
+            OnSessionClosed?.Invoke(reason);
+        }
+    }
+
+    private static async Task DisposeAsync(SecureTransportConnection conn)
+    {
+        try { await conn.SslStream.DisposeAsync(); } catch { }
+        try { conn.Tcp.Dispose(); } catch { }
     }
 
     public Task RetryCurrentConnectAsync(string from)
@@ -187,7 +314,7 @@ public sealed class eViewClientService
         await elog.log(LogPrefix, from, $"Disconnect requested, sid={CurrentSid}");
         if (CurrentSid > 0)
         {
-            try { await SendAsync(ControlFrame.Line("CLOSE", from)); } catch { }
+            try { await SendAsync(ControlFrame.Line("CLOSE", from), null, _direct); } catch { }
         }
 
         await CloseConnectionAsync(false);
@@ -246,12 +373,12 @@ public sealed class eViewClientService
         // Without a session there is no one to receive it; callers check CurrentSid themselves.
         if (CurrentSid <= 0 || _conn == null)
             return;
-        await SendAsync(line, body);
+        await SendAsync(line, body, _direct);
     }
 
-    private async Task SendAsync(string line, byte[]? body = null)
+    private async Task SendAsync(string line, byte[]? body = null, SecureTransportConnection? route = null)
     {
-        var conn = _conn ?? throw new InvalidOperationException("Control connection is not open.");
+        var conn = route ?? _conn ?? throw new InvalidOperationException("Control connection is not open.");
         await _sendLock.WaitAsync();
         try
         {
@@ -310,14 +437,8 @@ public sealed class eViewClientService
                 Complete(ref _list, JsonSerializer.Deserialize<List<PeerInfoDto>>(body, ControlFrame.Json) ?? new());
                 break;
             case "ACCEPTED":
-                CurrentSid = Int(1);
-                StartQualitySampling();
                 Complete(ref _connectReply, "ACCEPTED");
-                OnStatus?.Invoke($"Session accepted sid={CurrentSid}");
-                OnTransportStatus?.Invoke("TLS / RELAY");
-                OnSessionAccepted?.Invoke(CurrentSid);
-                var display = DeviceDisplay.Current.MainDisplayInfo;
-                await SendSessionAsync(ControlFrame.Line("HELLO", ((int)display.Width).ToString(), ((int)display.Height).ToString()));
+                await AcceptSessionAsync(Int(1), SessionRouteMode.Relay, "TLS / RELAY");
                 break;
             case "PASSWORD_REQUIRED":
                 Complete(ref _connectReply, "PASSWORD_REQUIRED");
@@ -374,6 +495,27 @@ public sealed class eViewClientService
                     await fileHandler(packet);
                 break;
         }
+    }
+
+    private async Task AcceptSessionAsync(int sid, SessionRouteMode route, string transport)
+    {
+        CurrentSid = sid;
+        _route = route;
+        StartQualitySampling();
+        OnStatus?.Invoke($"Session accepted sid={CurrentSid}");
+        OnTransportStatus?.Invoke(transport);
+        OnSessionAccepted?.Invoke(CurrentSid);
+        await elog.log(LogPrefix, nameof(AcceptSessionAsync), $"Session {sid} accepted, route={_route}, {transport}");
+        var display = DeviceDisplay.Current.MainDisplayInfo;
+        await SendSessionAsync(ControlFrame.Line("HELLO", ((int)display.Width).ToString(), ((int)display.Height).ToString()));
+    }
+
+    private async Task CloseDirectAsync()
+    {
+        var direct = Interlocked.Exchange(ref _direct, null);
+        try { _directCts?.Cancel(); } catch { }
+        if (direct != null)
+            await DisposeAsync(direct);
     }
 
     private void CountFrame(int bytes)
@@ -458,6 +600,7 @@ public sealed class eViewClientService
     {
         var conn = Interlocked.Exchange(ref _conn, null);
         try { _readCts?.Cancel(); } catch { }
+        await CloseDirectAsync();
         StopQualitySampling();
         CurrentSid = 0;
         MyId = 0;
@@ -473,10 +616,7 @@ public sealed class eViewClientService
         }
 
         if (conn != null)
-        {
-            try { await conn.SslStream.DisposeAsync(); } catch { }
-            try { conn.Tcp.Dispose(); } catch { }
-        }
+            await DisposeAsync(conn);
     }
 }
 

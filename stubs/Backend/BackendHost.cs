@@ -40,7 +40,7 @@ public sealed class BackendHost : IAsyncDisposable
 
         foreach (var computer in State.Seed.Computers)
         {
-            var simulated = new SimulatedComputer(computer, "localhost", ControlPort);
+            var simulated = new SimulatedComputer(computer, "localhost", ControlPort, certificate, State);
             Computers.Add(simulated);
             _ = Task.Run(() => simulated.RunAsync(_cts.Token));
         }

@@ -2,7 +2,10 @@
 // draws its desktop with SkiaSharp (typed text, cursor, clicks, the left button held, input
 // block), answers HELLO with its size, sends a full JPEG frame, then tiles for what changed (raw
 // BGRA frames at quality 100), and carries out the viewer's input, refresh, quality and clipboard.
+// It also takes direct connections from viewers at its Remote endpoint on loopback.
 using System.Buffers.Binary;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -12,7 +15,7 @@ using SkiaSharp;
 
 namespace Backend;
 
-public sealed partial class SimulatedComputer(SimulatedComputerSeed seed, string host, int port)
+public sealed partial class SimulatedComputer(SimulatedComputerSeed seed, string host, int port, X509Certificate2 certificate, BackendState state)
 {
     private const int RebootMilliseconds = 4000;
     private long _rebootUntilTick;
@@ -21,6 +24,9 @@ public sealed partial class SimulatedComputer(SimulatedComputerSeed seed, string
     private readonly StringBuilder _text = new();
     private readonly List<(int X, int Y, bool Right)> _clicks = new();
     private RelayServer.Connection _connection;
+    private RelayServer.Connection _direct;
+    private TcpListener _directListener;
+    private int _directSessions;
     private SKBitmap _lastSent;
     private int _sid;
     private int _cursorX;
@@ -42,6 +48,9 @@ public sealed partial class SimulatedComputer(SimulatedComputerSeed seed, string
     public async Task RunAsync(CancellationToken ct)
     {
         PrepareDrives();
+        _directListener = new TcpListener(IPAddress.Loopback, 0);
+        _directListener.Start();
+        _ = Task.Run(() => AcceptDirectAsync(ct), ct);
         while (!ct.IsCancellationRequested)
         {
             var rebooting = _rebootUntilTick - Environment.TickCount64;
@@ -67,7 +76,8 @@ public sealed partial class SimulatedComputer(SimulatedComputerSeed seed, string
         await using var ssl = new SslStream(tcp.GetStream(), false);
         await ssl.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = "localhost" }, ct);
         _connection = new RelayServer.Connection(ssl, "");
-        await SendAsync($"REGISTER role=sender id={seed.MachineId} name={seed.Name} login={seed.Login} w={seed.Width} h={seed.Height} secret={_secret}");
+        var remote = "127.0.0.1:" + ((IPEndPoint)_directListener.LocalEndpoint).Port;
+        await SendAsync($"REGISTER role=sender id={seed.MachineId} name={seed.Name} login={seed.Login} w={seed.Width} h={seed.Height} secret={_secret} remote={remote}");
         while (!ct.IsCancellationRequested)
         {
             var frame = await RelayServer.ReadFrameAsync(ssl, ct);
@@ -323,5 +333,59 @@ public sealed partial class SimulatedComputer(SimulatedComputerSeed seed, string
         return data.ToArray();
     }
 
-    private Task SendAsync(string line, byte[] body = null) => _connection?.SendAsync(line, body) ?? Task.CompletedTask;
+    private Task SendAsync(string line, byte[] body = null) => (_direct ?? _connection)?.SendAsync(line, body) ?? Task.CompletedTask;
+
+    /// <summary>
+    /// Direct viewers: PROBE is answered DIRECT_OK; DIRECT &lt;viewer id&gt; opens a session on this
+    /// connection when the machine password, if any, was verified for that viewer.
+    /// </summary>
+    private async Task AcceptDirectAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            var tcp = await _directListener.AcceptTcpClientAsync(ct);
+            _ = Task.Run(async () =>
+            {
+                using var _ = tcp;
+                RelayServer.Connection connection = null;
+                try
+                {
+                    await using var ssl = new SslStream(tcp.GetStream(), false);
+                    await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions { ServerCertificate = certificate }, ct);
+                    connection = new RelayServer.Connection(ssl, tcp.Client.RemoteEndPoint?.ToString() ?? "");
+                    var first = await RelayServer.ReadFrameAsync(ssl, ct);
+                    if (first?.Words is ["PROBE", ..])
+                    {
+                        await connection.SendAsync("DIRECT_OK");
+                        return;
+                    }
+                    var viewer = first?.Words is ["DIRECT", var id, ..] && int.TryParse(id, out var v) ? v : 0;
+                    if (state.MachinePasswordOf(seed.MachineId).Length > 0 && !state.HasPasswordGrant(viewer, seed.MachineId))
+                    {
+                        await connection.SendAsync("PASSWORD_REQUIRED " + seed.MachineId);
+                        return;
+                    }
+
+                    _direct = connection;
+                    _sid = 100000 + Interlocked.Increment(ref _directSessions);
+                    Note($"direct session {_sid} opened by viewer {viewer}");
+                    await connection.SendAsync("ACCEPTED " + _sid);
+                    while (await RelayServer.ReadFrameAsync(ssl, ct) is { } frame)
+                        await HandleAsync(frame.Words, frame.Body);
+                }
+                catch (Exception ex) when (ex is IOException or InvalidDataException or System.Security.Authentication.AuthenticationException or OperationCanceledException)
+                {
+                }
+                finally
+                {
+                    if (connection != null && Interlocked.CompareExchange(ref _direct, null, connection) == connection)
+                    {
+                        _sid = 0;
+                        lock (_lock) _inputBlocked = false;
+                        Note("direct session closed");
+                    }
+                }
+            }, ct);
+        }
+    }
 }

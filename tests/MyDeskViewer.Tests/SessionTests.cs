@@ -54,13 +54,16 @@ public class SessionTests(BackendFixture backend)
     }
 
     [Fact]
-    public void Typed_machine_ids_connect_and_unknown_ones_end_in_a_readable_status()
+    public void Typed_machine_ids_connect_directly_once_reached_and_unknown_ones_end_in_a_readable_status()
     {
         var output = PhoneRun.Run(PhoneRun.NewDataDir(),
-            "type Machine ID 5E1F0A2B3C4D", "tap Connect#1", "waitfor DX |", "tap X", "waitfor [MainPage]",
+            "type Machine ID 5E1F0A2B3C4D", "tap Connect#1", "waitfor DX |", "wait 500", "screen", "tap X", "waitfor [MainPage]",
+            "tap Connect#1", "waitfor P2P direct", "touch down 100 100", "touch up 100 100", "tap X", "waitfor [MainPage]",
             "type Machine ID ffffffffffff", "tap Connect#1", "waitfor Connection error", "screen");
 
         Assert.DoesNotContain("timeout waiting", output);
+        Assert.Contains("DX | ENC:TLS1.3 | RELAY | IP:127.0.0.1 | ID:5e1f0a2b3c4d", output);
+        Assert.True(Wait.Logged(backend.Computer(Office), "direct session 1"));
         Assert.Contains("ID:ffffffffffff", output);
     }
 

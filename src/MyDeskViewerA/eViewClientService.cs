@@ -266,27 +266,8 @@ public sealed class eViewClientService
 
     private async Task DirectReadLoopAsync(SecureTransportConnection conn, CancellationToken ct)
     {
-        var reason = "direct connection closed";
-        try
-        {
-            while (!ct.IsCancellationRequested)
-            {
-                var frame = await ControlFrame.ReadAsync(conn.Stream, ct);
-                if (frame == null) break;
-                LastActivityTick = Environment.TickCount64;
-                await HandleAsync(frame.Value.Words, frame.Value.Body);
-            }
-        }
-        catch (Exception ex) when (!ct.IsCancellationRequested)
-        {
-            reason = ex.Message;
-        }
-        catch
-        {
-            return;
-        }
-
-        if (ct.IsCancellationRequested || !ReferenceEquals(Interlocked.CompareExchange(ref _direct, null, conn), conn))
+        var reason = await PumpAsync(conn, "direct connection closed", ct);
+        if (reason == null || ct.IsCancellationRequested || !ReferenceEquals(Interlocked.CompareExchange(ref _direct, null, conn), conn))
             return;
         await DisposeAsync(conn);
         if (CurrentSid > 0)
@@ -390,29 +371,37 @@ public sealed class eViewClientService
         }
     }
 
-    private async Task ReadLoopAsync(SecureTransportConnection conn, CancellationToken ct)
+    /// <summary>
+    /// Reads and handles frames until the connection ends; returns why it ended, or null when it
+    /// was cancelled.
+    /// </summary>
+    private async Task<string?> PumpAsync(SecureTransportConnection conn, string endReason, CancellationToken ct)
     {
-        var reason = "connection closed";
         try
         {
             while (!ct.IsCancellationRequested)
             {
                 var frame = await ControlFrame.ReadAsync(conn.Stream, ct);
-                if (frame == null) break;
+                if (frame == null) return endReason;
                 LastActivityTick = Environment.TickCount64;
                 await HandleAsync(frame.Value.Words, frame.Value.Body);
             }
+            return null;
         }
         catch (Exception ex) when (!ct.IsCancellationRequested)
         {
-            reason = ex.Message;
+            return ex.Message;
         }
         catch
         {
-            return;
+            return null;
         }
+    }
 
-        if (ct.IsCancellationRequested || !ReferenceEquals(conn, _conn))
+    private async Task ReadLoopAsync(SecureTransportConnection conn, CancellationToken ct)
+    {
+        var reason = await PumpAsync(conn, "connection closed", ct);
+        if (reason == null || ct.IsCancellationRequested || !ReferenceEquals(conn, _conn))
             return;
 
         await elog.log(LogPrefix, nameof(ReadLoopAsync), "Control connection lost: " + reason);

@@ -9,12 +9,13 @@ public class StartTests
     public void Main_page_opens_with_the_machine_id_that_survives_a_restart_and_copies_it()
     {
         var data = PhoneRun.NewDataDir();
-        var first = PhoneRun.Run(data, "tap MyDeskViewer (", "screen");
+        var first = PhoneRun.Run(data, "tap MyDeskViewer (", "screen", "clipboard");
 
         var id = System.Text.RegularExpressions.Regex.Match(first, @"MyDeskViewer \(([0-9a-f]{12})\) \d+(\.\d+)+").Groups[1].Value;
         Assert.NotEmpty(id);
         Assert.Contains("Sign in to load saved computers.", first);
         Assert.Contains("Machine ID copied.", first);
+        Assert.Contains("clipboard: " + id, first);
         Assert.Contains("[Remote OFF]", first);
 
         var second = PhoneRun.Run(data, "screen");

@@ -115,7 +115,7 @@ public sealed class eViewClientService
             if (_conn != null && _host == host && _port == port)
                 return;
 
-            await CloseConnectionAsync(false);
+            await CloseConnectionAsync();
             _host = host;
             _port = port;
             _clientName = clientName;
@@ -141,7 +141,7 @@ public sealed class eViewClientService
         }
         catch
         {
-            await CloseConnectionAsync(false);
+            await CloseConnectionAsync();
             throw;
         }
         finally
@@ -298,7 +298,7 @@ public sealed class eViewClientService
             try { await SendAsync(ControlFrame.Line("CLOSE", from), null, _direct); } catch { }
         }
 
-        await CloseConnectionAsync(false);
+        await CloseConnectionAsync();
     }
 
     public Task SendMouseMoveAsync(int x, int y, bool reliable, string from)
@@ -406,7 +406,7 @@ public sealed class eViewClientService
 
         await elog.log(LogPrefix, nameof(ReadLoopAsync), "Control connection lost: " + reason);
         var hadSession = CurrentSid > 0;
-        await CloseConnectionAsync(true);
+        await CloseConnectionAsync();
         if (hadSession)
             OnSessionClosed?.Invoke(reason);
         OnDisconnected?.Invoke("Disconnected: " + reason);
@@ -585,7 +585,7 @@ public sealed class eViewClientService
         }
     }
 
-    private async Task CloseConnectionAsync(bool lost)
+    private async Task CloseConnectionAsync()
     {
         var conn = Interlocked.Exchange(ref _conn, null);
         try { _readCts?.Cancel(); } catch { }

@@ -16,8 +16,6 @@ namespace Android.App
 
     public class Activity : ContextWrapper
     {
-        public const int ResultOk = -1;
-
         protected virtual void OnCreate(Android.OS.Bundle savedInstanceState)
         {
         }

@@ -32,8 +32,6 @@ namespace Android.Content
         /// <summary>Creates the service named by the intent and starts it, as the device does.</summary>
         public ComponentName StartForegroundService(Intent intent) => Device.StartService(this, intent);
 
-        public ComponentName StartService(Intent intent) => Device.StartService(this, intent);
-
         public bool StopService(Intent intent) => Device.StopService(intent);
 
         public virtual void StartActivity(Intent intent) => Device.StartActivity(this, intent);

@@ -57,11 +57,6 @@ public static class Device
 
     public static void PauseActivity() => CurrentActivity?.Pause();
 
-    public static bool IsServiceRunning(Type type)
-    {
-        lock (RunningServices) return RunningServices.ContainsKey(type);
-    }
-
     internal static object GetSystemService(string name) => name switch
     {
         Context.PowerService => new Android.OS.PowerManager(),

@@ -22,7 +22,7 @@ public class PhoneSenderTests(BackendFixture backend)
             "tap Remote OFF", "waitfor Remote ON", "screen",
             "tap Machine password", "waitfor Viewers must enter", "type New password phone-pass", "type Confirm password phone-pass",
             "tap Save", "wait 2000",
-            "wait 20000", "tap Remote ON", "waitfor Remote OFF", "screen", "tap Sign out", "waitfor Signed out.", "wait 3000"]));
+            "wait 35000", "tap Remote ON", "waitfor Remote OFF", "screen", "tap Sign out", "waitfor Signed out.", "wait 3000"]));
 
         Assert.True(Wait.Until(() => LivePhone("admin@example.test") != null && backend.Host.State.MachinePasswordOf(LivePhone("admin@example.test").MachineId).Length > 0, 30000));
         var idA = LivePhone("admin@example.test").MachineId;

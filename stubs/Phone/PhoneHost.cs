@@ -28,7 +28,10 @@ public sealed class PhoneHost : IDisposable
 
     public string DataDir { get; }
 
-    private sealed record PendingDialog(string Kind, string Title, string Message, string[] Choices, object Arguments);
+    private sealed record PendingDialog(string Kind, string Title, string Message, string[] Choices, object Arguments)
+    {
+        public override string ToString() => $"DIALOG {Kind} '{Title}' {Message} [{string.Join(" | ", Choices)}]";
+    }
 
     public PhoneHost(string dataDir)
     {
@@ -119,7 +122,7 @@ public sealed class PhoneHost : IDisposable
         lock (_dialogLock)
         {
             if (_dialog != null)
-                text.AppendLine($"  DIALOG {_dialog.Kind} '{_dialog.Title}' {_dialog.Message} [{string.Join(" | ", _dialog.Choices)}]");
+                text.AppendLine("  " + _dialog);
         }
         return text.ToString().TrimEnd();
     }
@@ -408,7 +411,7 @@ public sealed class PhoneHost : IDisposable
             };
             if (dialog == null) return;
             lock (_dialogLock) _dialog = dialog;
-            DialogOpened?.Invoke($"DIALOG {dialog.Kind} '{dialog.Title}' {dialog.Message} [{string.Join(" | ", dialog.Choices)}]");
+            DialogOpened?.Invoke(dialog.ToString());
         };
         typeof(Window).GetProperty("AlertManager", NonPublic)!.SetValue(window, proxy);
     }

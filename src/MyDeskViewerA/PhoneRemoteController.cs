@@ -62,6 +62,7 @@ internal static class PhoneRemoteController
     public static void SetState(bool running, string status)
     {
         IsRunning = running;
+        PermissionFlowRequested = false;
         _ = elog.log(LogPrefix, nameof(SetState), $"running={running}, {status}");
         StatusChanged?.Invoke(status);
     }

@@ -47,4 +47,14 @@ public class PhoneSenderTests(BackendFixture backend)
         var after = PhoneRun.Run(dataB, "waitfor Groups:", "screen");
         Assert.DoesNotContain(idA, after.Split("Groups:").Last());
     }
+
+    [Fact]
+    public void Screen_sharing_that_was_on_comes_back_on_a_restart_with_the_button_on()
+    {
+        var data = PhoneRun.NewDataDir();
+        PhoneRun.Run(data, [.. SessionTests.SignIn("bob@example.test", "bob-pass-1"), "tap Remote OFF", "waitfor [Remote ON]"]);
+
+        var restart = PhoneRun.Run(data, "waitfor [Remote ON]", "tap Remote ON", "waitfor [Remote OFF]", "waitfor Screen sharing stopped");
+        Assert.DoesNotContain("timeout waiting", restart);
+    }
 }

@@ -198,8 +198,7 @@ namespace Android.OS
     {
         public const string ActionPowerSaveModeChanged = "android.os.action.POWER_SAVE_MODE_CHANGED";
 
-        /// <summary>The battery saver state of the stand-in phone (setting PHONE_POWER_SAVE=1).</summary>
-        public bool IsPowerSaveMode => System.Environment.GetEnvironmentVariable("PHONE_POWER_SAVE") == "1";
+        public bool IsPowerSaveMode => Device.PowerSaveMode;
 
         public WakeLock NewWakeLock(WakeLockFlags flags, string tag) => new();
 

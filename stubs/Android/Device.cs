@@ -1,7 +1,8 @@
 // Stand-in for the Android device itself: its settings, screen, system services, and how it runs
 // services and activities (StartForegroundService creates the service and calls OnStartCommand,
 // StopSelf leads to OnDestroy, the screen-capture consent answers Ok through OnActivityResult, the
-// all-files-access settings screen grants access and resumes the activity).
+// all-files-access settings screen grants access and resumes the activity, a broadcast reaches the
+// receivers registered for its action).
 using Android.App;
 using Android.Content;
 using Microsoft.Maui.ApplicationModel;
@@ -38,6 +39,10 @@ public static class Device
     public static Activity CurrentActivity { get; internal set; }
     public static bool AllFilesAccess { get; internal set; }
     public static List<(BroadcastReceiver Receiver, IntentFilter Filter)> Receivers { get; } = new();
+
+    /// <summary>The battery saver; it starts as the setting PHONE_POWER_SAVE=1 says.</summary>
+    public static bool PowerSaveMode { get; set; } = System.Environment.GetEnvironmentVariable("PHONE_POWER_SAVE") == "1";
+
     public static List<string> Logcat { get; } = new();
     public static Dictionary<int, Notification> ForegroundNotifications { get; } = new();
 
@@ -54,6 +59,13 @@ public static class Device
     }
 
     public static void ResumeActivity() => CurrentActivity?.Resume();
+
+    /// <summary>Delivers a broadcast to each receiver registered for its action, as the device does.</summary>
+    public static void SendBroadcast(Intent intent)
+    {
+        foreach (var (receiver, _) in Receivers.Where(r => r.Filter.Action == intent.Action).ToList())
+            receiver.OnReceive(Android.App.Application.Context, intent);
+    }
 
     public static void PauseActivity() => CurrentActivity?.Pause();
 

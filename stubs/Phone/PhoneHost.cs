@@ -1,7 +1,7 @@
 // Stand-in for the phone that runs the app, headless. It starts the app the way Android does
 // (MainApplication -> MauiProgram.CreateMauiApp -> App -> window; MainActivity created and
 // resumed), answers the app's dialogs when told to, and carries out commands against the screen:
-// screen, tap, type, enter, answer, back, key, touch, shot, wait.
+// screen, tap, type, enter, answer, back, key, touch, shot, powersave, wait.
 using System.Reflection;
 using System.Text;
 using Android.Views;
@@ -82,6 +82,7 @@ public sealed class PhoneHost : IDisposable
             case "wait": Wait(int.TryParse(rest, out var ms) ? ms : 500); return "";
             case "waitfor": return WaitFor(rest) ? "" : "timeout waiting for: " + rest;
             case "clipboard": return _ui.Run(() => Clipboard(rest));
+            case "powersave": return _ui.Run(() => Task.FromResult(PowerSave(rest)));
             case "": return "";
             default: return "unknown command: " + command;
         }
@@ -117,7 +118,7 @@ public sealed class PhoneHost : IDisposable
     {
         var page = TopPage;
         var text = new StringBuilder();
-        text.AppendLine($"[{page?.GetType().Name}] {page?.Title}");
+        text.AppendLine($"[{page?.GetType().Name}] {page?.Title} · theme {Application.Current?.UserAppTheme}");
         if (page != null) Describe(page, text, "  ");
         lock (_dialogLock)
         {
@@ -197,7 +198,7 @@ public sealed class PhoneHost : IDisposable
                 yield return element;
     }
 
-    /// <summary>Taps a button or a tappable label or row by its text; "TEXT#N" taps the N-th match.</summary>
+    /// <summary>Taps a button, a check box ("[ ]", "[x]" or its label's text) or a tappable label or row by its text; "TEXT#N" taps the N-th match.</summary>
     private string Tap(string target)
     {
         var index = 1;
@@ -207,7 +208,8 @@ public sealed class PhoneHost : IDisposable
         var matches = Elements(TopPage).Where(e => e switch
         {
             Button b => b.Text == target,
-            Label l => l.Text != null && l.Text.StartsWith(target, StringComparison.Ordinal) && TapTarget(l) != null,
+            CheckBox c => target == (c.IsChecked ? "[x]" : "[ ]"),
+            Label l => l.Text != null && l.Text.StartsWith(target, StringComparison.Ordinal) && (CheckBoxBeside(l) != null || TapTarget(l) != null),
             _ => false
         }).ToList();
         if (matches.Count < index) return "no such button: " + target;
@@ -220,12 +222,23 @@ public sealed class PhoneHost : IDisposable
             return "";
         }
 
+        if ((element as CheckBox ?? CheckBoxBeside(element)) is { } box)
+        {
+            // A touch flips the box; MAUI raises CheckedChanged.
+            box.IsChecked = !box.IsChecked;
+            return "";
+        }
+
         var (view, gesture) = TapTarget((View)element)!.Value;
         var sendTapped = typeof(TapGestureRecognizer).GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
             .First(m => m.Name == "SendTapped");
         sendTapped.Invoke(gesture, sendTapped.GetParameters().Length == 1 ? [view] : [view, null]);
         return "";
     }
+
+    /// <summary>The check box in the same row as the label.</summary>
+    private static CheckBox CheckBoxBeside(Element label)
+        => label is Label && label.Parent is Layout row ? row.Children.OfType<CheckBox>().FirstOrDefault() : null;
 
     /// <summary>The view's own tap gesture, or the nearest parent's.</summary>
     private static (View View, TapGestureRecognizer Gesture)? TapTarget(View view)
@@ -318,6 +331,15 @@ public sealed class PhoneHost : IDisposable
             return "";
         }
         return "clipboard: " + await Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.GetTextAsync();
+    }
+
+    /// <summary>"on|off" switches the battery saver and tells the receivers registered for it.</summary>
+    private static string PowerSave(string state)
+    {
+        if (state is not ("on" or "off")) return "powersave on|off";
+        Android.Device.PowerSaveMode = state == "on";
+        Android.Device.SendBroadcast(new Android.Content.Intent(Android.OS.PowerManager.ActionPowerSaveModeChanged));
+        return "";
     }
 
     private SKCanvasView Canvas() => Elements(TopPage).OfType<SKCanvasView>().FirstOrDefault();

@@ -13,7 +13,7 @@ for (var i = 0; i < args.Length - 1; i++)
 using var phone = new PhoneHost(dataDir);
 phone.DialogOpened += text => Console.WriteLine("  " + text);
 phone.Start();
-Console.WriteLine($"Phone started, data folder {phone.DataDir}. Commands: screen, tap TEXT[#N], type FIELD TEXT (or type TEXT into the focused entry), enter FIELD, answer TEXT, back, key CODE, touch down|move|up X Y, shot FILE.png, clipboard [TEXT], wait MS, waitfor TEXT, quit");
+Console.WriteLine($"Phone started, data folder {phone.DataDir}. Commands: screen, tap TEXT[#N], type FIELD TEXT (or type TEXT into the focused entry), enter FIELD, answer TEXT, back, key CODE, touch down|move|up X Y, shot FILE.png, clipboard [TEXT], powersave on|off, wait MS, waitfor TEXT, quit");
 Console.WriteLine(phone.Execute("screen"));
 
 var input = commandsFile == null ? Console.In : new StreamReader(commandsFile);

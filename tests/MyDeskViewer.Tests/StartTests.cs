@@ -45,13 +45,23 @@ public class StartTests
             "tap Sign in", "waitfor Sign in with password", "back", "waitfor Sign in to load saved computers.", "screen",
             "tap Machine password", "waitfor Viewers must enter",
             "type New password abc", "tap Save", "screen",
-            "type New password abcd", "type Confirm password abce", "tap Save", "screen",
+            "type New password abcd", "type Confirm password abce", "tap Save", "screen", "tap Show password", "screen",
             "tap Cancel", "waitfor [MainPage]", "screen");
 
         Assert.Contains("Enter a Machine ID.", output);
         Assert.DoesNotContain("timeout waiting", output);
         Assert.Contains("Password must contain at least 4 characters.", output);
         Assert.Contains("Passwords do not match.", output);
+        Assert.Contains("<New password: abcd>\n  <Confirm password: abce>", output.Replace("\r", ""));
         Assert.EndsWith("[Connect]\n  Sign in to load saved computers.", output.TrimEnd().Replace("\r", ""));
+    }
+
+    [Fact]
+    public void Theme_turns_dark_while_the_battery_saver_is_on()
+    {
+        var screens = PhoneRun.Run(PhoneRun.NewDataDir(), "powersave on", "screen", "powersave off", "screen").Split("> powersave");
+        Assert.Contains("[MainPage] MyDeskViewer · theme Light", screens[0]);
+        Assert.Contains("[MainPage] MyDeskViewer · theme Dark", screens[1]);
+        Assert.Contains("[MainPage] MyDeskViewer · theme Light", screens[2]);
     }
 }

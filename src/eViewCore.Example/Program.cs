@@ -9,6 +9,7 @@ var server = Environment.GetEnvironmentVariable("MYDESK_SERVER_DNS") is { Length
 var port = Environment.GetEnvironmentVariable("MYDESK_API_PORT") is { Length: > 0 } p ? p : api.DefaultPort.ToString();
 var deviceId = "example-" + Environment.MachineName.ToLowerInvariant();
 var failures = 0;
+long userId = 0;
 
 using var client = new api($"https://{server}:{port}/");
 
@@ -31,9 +32,10 @@ await Call("PasswordLoginAsync", async () =>
 {
     var login = await client.PasswordLoginAsync(email, password, deviceId);
     client.SetSession(login.Token, deviceId);
+    userId = login.User.Id;
     return $"user {login.User.Id} {login.User.Email} ({login.User.DisplayName}), session until {login.ExpiresAtUtc:u}";
 });
-await Call("ValidateSessionAsync", async () => { var s = await client.ValidateSessionAsync(email, 1); return $"ok={s.Ok}, user={s.User?.Email}"; });
+await Call("ValidateSessionAsync", async () => { var s = await client.ValidateSessionAsync(email, userId); return $"ok={s.Ok}, user={s.User?.Email}"; });
 await Call("GetMeAsync", async () => { var me = await client.GetMeAsync(); return $"{me.Email}, level {EViewUserLevel.Normalize(me.Level)}"; });
 await Call("GetBootstrapAsync", async () => { var b = await client.GetBootstrapAsync(); return $"groups={b.Groups.Count}, peers={b.Peers.Count}, online={b.MachineStates.Count}"; });
 await Call("GetSettingsAsync", async () => { var s = await client.GetSettingsAsync(); return $"timeout={s.SessionTimeoutMinutes} min, beta={s.AllowBetaUpdates}"; });

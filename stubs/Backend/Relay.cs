@@ -146,11 +146,12 @@ public sealed class RelayServer(BackendState state, X509Certificate2 certificate
                 List<object> list;
                 lock (state.Sync)
                 {
-                    var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                    // The relay knows when it last heard from each client and what it registered with;
+                    // it sends no pings, and every client reaches it over TCP ("no" UDP).
                     list = state.Live.Values.OrderBy(c => c.Id).Select(c => (object)new
                     {
-                        c.Id, c.Role, Version = "1.0", c.Name, c.Login, DeviceId = c.MachineId, Udp = "no", c.Remote,
-                        SeenMs = new DateTimeOffset(c.LastSeenUtc).ToUnixTimeMilliseconds(), PingMs = now, PongMs = 0L, c.ScreenW, c.ScreenH
+                        c.Id, c.Role, Version = "", c.Name, c.Login, DeviceId = c.MachineId, Udp = "no", c.Remote,
+                        SeenMs = new DateTimeOffset(c.LastSeenUtc).ToUnixTimeMilliseconds(), PingMs = 0L, PongMs = 0L, c.ScreenW, c.ScreenH
                     }).ToList();
                 }
                 await conn.SendAsync("LIST", JsonSerializer.SerializeToUtf8Bytes(list, new JsonSerializerOptions(JsonSerializerDefaults.Web)));

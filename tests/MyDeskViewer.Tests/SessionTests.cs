@@ -20,6 +20,7 @@ public class SessionTests(BackendFixture backend)
     public void List_matches_live_computers_to_saved_ones_and_a_session_carries_input_both_ways()
     {
         var office = backend.Computer(Office);
+        lock (backend.Host.State.Sync) backend.Host.State.LiveSender(Lab).LastSeenUtc = DateTime.UtcNow.AddMinutes(-10);
         var data = PhoneRun.NewDataDir();
         var shot = Path.Combine(data, "desktop.png");
         var output = PhoneRun.Run(data, [.. SignIn("ann@example.test", "ann-pass-1"),
@@ -37,6 +38,10 @@ public class SessionTests(BackendFixture backend)
         var list = screens.First(s => s.Contains("Groups: 2, computers: 3, online: 2, offline: 1"));
         Assert.Contains("Home PC\n    offline, ann@HOME-PC\n    0badc0ffee00 | OFFLINE\n    [Connect] (disabled)", list);
         Assert.Contains("Office PC\n    ann@OFFICE-PC • sender: tcp", list);
+        // Each computer's PING text is the relay's record of when it last heard from it.
+        int Age(string id) => int.Parse(System.Text.RegularExpressions.Regex.Match(list, id + @" \| PING: (\d+)s ago").Groups[1].Value);
+        Assert.InRange(Age(Lab), 600, 660);
+        Assert.True(Age(Office) < 600);
         var collapsed = screens.First(s => s.Contains("Show"));
         Assert.DoesNotContain("Office PC", collapsed);
         Assert.Contains("Office PC", screens.Last());

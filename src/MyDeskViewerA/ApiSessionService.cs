@@ -11,7 +11,6 @@ public sealed class ApiSessionInfo
     public long UserId { get; init; }
     public string Email { get; init; } = "";
     public string DisplayName { get; init; } = "";
-    public int Level { get; init; }
     public DateTime ExpiresAtUtc { get; init; }
 }
 
@@ -26,7 +25,6 @@ internal static class ApiSessionService
     private const string UserIdKey = "eview-api-session-user-id-v1";
     private const string EmailKey = "eview-api-session-email-v1";
     private const string DisplayNameKey = "eview-api-session-display-name-v1";
-    private const string LevelKey = "eview-api-session-level-v1";
     private const string ExpiresKey = "eview-api-session-expires-v1";
 
     /// <summary>
@@ -64,7 +62,6 @@ internal static class ApiSessionService
             UserId = userId,
             Email = Preferences.Default.Get(EmailKey, ""),
             DisplayName = Preferences.Default.Get(DisplayNameKey, ""),
-            Level = Preferences.Default.Get(LevelKey, 0),
             ExpiresAtUtc = expires
         };
     }
@@ -151,7 +148,6 @@ internal static class ApiSessionService
             UserId = user.Id,
             Email = (user.Email ?? "").Trim(),
             DisplayName = (user.DisplayName ?? "").Trim(),
-            Level = EViewUserLevel.Normalize(user.Level),
             ExpiresAtUtc = expiresAtUtc.ToUniversalTime()
         };
 
@@ -159,7 +155,6 @@ internal static class ApiSessionService
         Preferences.Default.Set(UserIdKey, info.UserId);
         Preferences.Default.Set(EmailKey, info.Email);
         Preferences.Default.Set(DisplayNameKey, info.DisplayName);
-        Preferences.Default.Set(LevelKey, info.Level);
         Preferences.Default.Set(ExpiresKey, info.ExpiresAtUtc.Ticks);
         return info;
     }
@@ -167,7 +162,7 @@ internal static class ApiSessionService
     private static void ClearLocalSession()
     {
         SecureStorage.Default.Remove(TokenKey);
-        foreach (var key in new[] { UserIdKey, EmailKey, DisplayNameKey, LevelKey, ExpiresKey })
+        foreach (var key in new[] { UserIdKey, EmailKey, DisplayNameKey, ExpiresKey })
             Preferences.Default.Remove(key);
     }
 }

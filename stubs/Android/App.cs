@@ -53,7 +53,9 @@ namespace Android.App
         {
         }
 
-        public void StartForeground(int id, Notification notification) => Device.ForegroundNotifications[id] = notification;
+        public void StartForeground(int id, Notification notification)
+        {
+        }
 
         public void StartForeground(int id, Notification notification, int foregroundServiceType) => StartForeground(id, notification);
 
@@ -75,7 +77,6 @@ namespace Android.App
     {
         public string Theme { get; set; }
         public bool MainLauncher { get; set; }
-        public bool Exported { get; set; }
         public Android.Content.PM.LaunchMode LaunchMode { get; set; }
         public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
     }
@@ -87,53 +88,50 @@ namespace Android.App
 
     public enum Result
     {
-        Canceled = 0,
         Ok = -1
     }
 
     public enum StartCommandResult
     {
-        NotSticky = 2,
-        Sticky = 1
+        NotSticky = 2
     }
 
     [Flags]
     public enum StartCommandFlags
     {
-        Redelivery = 1,
-        Retry = 2
     }
 
     public sealed class Notification
     {
         public const string CategoryService = "service";
 
-        public string ChannelId { get; private init; } = "";
-        public string Title { get; private set; } = "";
-        public string Text { get; private set; } = "";
-
         public sealed class Builder
         {
-            private readonly Notification notification;
+            public Builder(Context context, string channelId)
+            {
+            }
 
-            public Builder(Context context, string channelId) => notification = new Notification { ChannelId = channelId };
-
-            public Builder(Context context) => notification = new Notification();
+            public Builder(Context context)
+            {
+            }
 
             public Builder SetSmallIcon(int icon) => this;
-            public Builder SetContentTitle(string title) { notification.Title = title; return this; }
-            public Builder SetContentText(string text) { notification.Text = text; return this; }
+            public Builder SetContentTitle(string title) => this;
+            public Builder SetContentText(string text) => this;
             public Builder SetOngoing(bool ongoing) => this;
             public Builder SetOnlyAlertOnce(bool once) => this;
             public Builder SetCategory(string category) => this;
             public Builder SetContentIntent(PendingIntent intent) => this;
-            public Notification Build() => notification;
+            public Notification Build() => new();
         }
     }
 
-    public sealed class NotificationChannel(string id, string name, NotificationImportance importance)
+    public sealed class NotificationChannel
     {
-        public string Id { get; } = id;
+        public NotificationChannel(string id, string name, NotificationImportance importance)
+        {
+        }
+
         public string Description { get; set; } = "";
     }
 
@@ -239,11 +237,7 @@ namespace Android.Util
 {
     public static class Log
     {
-        public static int Info(string tag, string message)
-        {
-            Device.Logcat.Add($"I/{tag}: {message}");
-            return 0;
-        }
+        public static int Info(string tag, string message) => 0;
     }
 
     public sealed class DisplayMetrics
@@ -264,10 +258,7 @@ namespace Android.Net
 {
     public sealed class Uri
     {
-        private readonly string text;
-        private Uri(string text) => this.text = text;
-        public static Uri Parse(string text) => new(text);
-        public override string ToString() => text;
+        public static Uri Parse(string text) => new();
     }
 }
 

@@ -49,9 +49,8 @@ namespace Android.Content
     {
     }
 
-    public sealed class ComponentName(string className)
+    public sealed class ComponentName
     {
-        public string ClassName { get; } = className;
     }
 
     public class Intent : IDisposable
@@ -62,13 +61,8 @@ namespace Android.Content
 
         public string Action { get; }
         public Type ComponentType { get; }
-        public Android.Net.Uri Data { get; private set; }
 
-        public Intent SetData(Android.Net.Uri data)
-        {
-            Data = data;
-            return this;
-        }
+        public Intent SetData(Android.Net.Uri data) => this;
 
         public void Dispose()
         {
@@ -88,7 +82,6 @@ namespace Android.Content
     [Flags]
     public enum ReceiverFlags
     {
-        Exported = 2,
         NotExported = 4
     }
 }

@@ -43,9 +43,6 @@ public static class Device
     /// <summary>The battery saver; it starts as the setting PHONE_POWER_SAVE=1 says.</summary>
     public static bool PowerSaveMode { get; set; } = System.Environment.GetEnvironmentVariable("PHONE_POWER_SAVE") == "1";
 
-    public static List<string> Logcat { get; } = new();
-    public static Dictionary<int, Notification> ForegroundNotifications { get; } = new();
-
     public static void StartApplication(Android.App.Application application)
     {
         Android.App.Application.Context = application;
@@ -92,7 +89,7 @@ public static class Device
         }
         var id = Interlocked.Increment(ref startId);
         MainThread.BeginInvokeOnMainThread(() => service.OnStartCommand(intent, 0, id));
-        return new ComponentName(type.FullName);
+        return new ComponentName();
     }
 
     internal static bool StopService(Intent intent)
@@ -118,7 +115,6 @@ public static class Device
 
     internal static void StartActivity(Context context, Intent intent)
     {
-        Logcat.Add("I/ActivityManager: START " + intent.Action + " " + intent.Data);
         if (intent.Action is "android.settings.MANAGE_APP_ALL_FILES_ACCESS_PERMISSION" or "android.settings.MANAGE_ALL_FILES_ACCESS_PERMISSION")
         {
             // The settings screen opens over the app, the user grants access and returns.
@@ -130,7 +126,6 @@ public static class Device
 
     internal static void StartActivityForResult(Activity activity, Intent intent, int requestCode)
     {
-        Logcat.Add("I/ActivityManager: START_FOR_RESULT " + intent.Action + " request=" + requestCode);
         if (intent.Action == Android.Media.Projection.MediaProjectionManager.ScreenCaptureAction)
         {
             // The consent dialog: the user taps "Start now".

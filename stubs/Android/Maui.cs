@@ -79,21 +79,17 @@ namespace SkiaSharp.Views.Maui
 {
     public enum SKTouchAction
     {
-        Entered,
         Pressed,
         Moved,
         Released,
-        Cancelled,
-        Exited,
-        WheelChanged
+        Cancelled
     }
 
-    public sealed class SKTouchEventArgs(long id, SKTouchAction type, SKPoint location, bool inContact) : EventArgs
+    public sealed class SKTouchEventArgs(long id, SKTouchAction type, SKPoint location) : EventArgs
     {
         public long Id { get; } = id;
         public SKTouchAction ActionType { get; } = type;
         public SKPoint Location { get; } = location;
-        public bool InContact { get; } = inContact;
         public bool Handled { get; set; }
     }
 
@@ -136,7 +132,7 @@ namespace SkiaSharp.Views.Maui.Controls
         public bool SendTouch(long id, SKTouchAction action, float x, float y)
         {
             if (!EnableTouchEvents) return false;
-            var args = new SKTouchEventArgs(id, action, new SKPoint(x, y), action is SKTouchAction.Pressed or SKTouchAction.Moved);
+            var args = new SKTouchEventArgs(id, action, new SKPoint(x, y));
             Touch?.Invoke(this, args);
             return args.Handled;
         }

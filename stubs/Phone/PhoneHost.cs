@@ -102,8 +102,6 @@ public sealed class PhoneHost : IDisposable
         return false;
     }
 
-    public T OnUi<T>(Func<T> work) => _ui.Run(() => Task.FromResult(work()));
-
     public Page TopPage
     {
         get

@@ -28,8 +28,7 @@ public class ApiSessionServiceTests
     [Fact]
     public async Task Sign_out_forgets_the_session_even_when_the_server_refuses_the_logout()
     {
-        var session = await ApiSessionService.CreatePasswordSessionAsync("bob@example.test", "bob-pass-1", CancellationToken.None);
-        Assert.Equal(EViewUserLevel.TestSingleSession, session.Level);
+        await ApiSessionService.CreatePasswordSessionAsync("bob@example.test", "bob-pass-1", CancellationToken.None);
         lock (Backend.Host.State.Sync) Backend.Host.State.Sessions.Clear();
 
         await ApiSessionService.SignOutAsync();

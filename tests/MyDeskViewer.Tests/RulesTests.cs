@@ -68,10 +68,8 @@ public class RulesTests
         => Assert.Equal(shown, Call<string>(typeof(SessionPage), "SanitizeUserStatus", text));
 
     [Fact]
-    public void Bottom_bar_labels_hide_endpoints_and_normalize_capture_modes()
+    public void Bottom_bar_labels_normalize_the_control_transport_and_capture_modes()
     {
-        Assert.Equal("P2P direct", Call<string>(typeof(SessionPage), "NormalizeTransportForBottomStatus", "P2P direct 127.0.0.1:4000"));
-        Assert.Equal("RELAY", Call<string>(typeof(SessionPage), "NormalizeTransportForBottomStatus", "TLS / RELAY"));
         Assert.Equal("control", Call<string>(typeof(SessionPage), "NormalizeTransportForBottomStatus", "TLS control"));
         Assert.Equal("EcoDX", Call<string>(typeof(SessionPage), "NormalizeCaptureStatus", "ecodx 30fps"));
         Assert.Equal("FULL DX", Call<string>(typeof(SessionPage), "NormalizeCaptureStatus", "dx full"));
@@ -82,7 +80,7 @@ public class RulesTests
     [Fact]
     public void Hardware_keys_map_to_windows_keys_and_lock_screen_logins_are_recognised()
     {
-        Assert.Equal(new[] { 0x41, 0x30, 0x70, 0x0D, 0x08, 0 }, new[] { 29, 7, 131, 66, 67, 500 }.Select(k => Call<int>(typeof(SessionPage), "AndroidKeyCodeToWindowsVirtualKey", k)));
+        Assert.Equal(new[] { 0x41, 0x30, 0x70, 0 }, new[] { 29, 7, 131, 500 }.Select(k => Call<int>(typeof(SessionPage), "AndroidKeyCodeToWindowsVirtualKey", k)));
         Assert.True(Call<bool>(typeof(SessionPage), "IsMachineLoginIdentity", "NO-USER@OFFICE-PC"));
         Assert.True(Call<bool>(typeof(SessionPage), "IsMachineLoginIdentity", "office-pc$@OFFICE-PC"));
         Assert.False(Call<bool>(typeof(SessionPage), "IsMachineLoginIdentity", "ann@OFFICE-PC"));

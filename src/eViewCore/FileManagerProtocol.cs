@@ -419,12 +419,12 @@ public static class FileManagerProtocol
         if (string.IsNullOrWhiteSpace(relativePath))
             return "";
         var invalid = Path.GetInvalidFileNameChars();
-        // Both slash kinds count as separators. "." and ".." segments are dropped, so "a/../b"
-        // becomes "a" then "b", not "b" alone.
+        // Both slash kinds count as separators. "." and ".." segments are dropped after trimming,
+        // so "a/../b" and "a/ .. /b" become "a" then "b", not "b" alone.
         var parts = relativePath.Replace('\\', '/')
             .Split('/', StringSplitOptions.RemoveEmptyEntries)
-            .Where(x => x != "." && x != "..")
             .Select(x => new string(x.Select(ch => invalid.Contains(ch) ? '_' : ch).ToArray()).Trim())
+            .Where(x => x != "." && x != "..")
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .ToArray();
         return string.Join(Path.DirectorySeparatorChar, parts);

@@ -127,6 +127,7 @@ public class FileManagerProtocolTests
         Assert.Equal(Path.Combine(root, "etc", "passwd"), FileManagerProtocol.SafeCombine(root + "/", "/../../etc/passwd"));
         Assert.Equal(Path.GetFullPath(root + "/"), FileManagerProtocol.SafeCombine(root, "  "));
         Assert.Equal(Path.Combine("a", "b"), FileManagerProtocol.NormalizeRelativePath("a\\b\\.."));
+        Assert.Equal(Path.Combine("a", "b"), FileManagerProtocol.NormalizeRelativePath("a/ .. /b"));
     }
 }
 

@@ -78,7 +78,7 @@ namespace pl.elmetix.MyDeskViewerA
         public static bool HasRelaySession => Volatile.Read(ref client)?.HasRelaySession == true;
         /// <summary>
         /// A call with zero width or height means the device display size is used. A client that is
-        /// already running only has its stream size updated and is not restarted.
+        /// already running is not restarted, and only a given size updates its stream size.
         /// </summary>
         public static async Task EnsureStartedAsync(string from, int width = 0, int height = 0)
         {
@@ -90,7 +90,7 @@ namespace pl.elmetix.MyDeskViewerA
                 int streamHeight = normalized.Height;
                 if (client != null && clientTask != null && !clientTask.IsCompleted)
                 {
-                    client.SetStreamSize(streamWidth, streamHeight);
+                    if (width > 0 && height > 0) client.SetStreamSize(streamWidth, streamHeight);
                     return;
                 }
 

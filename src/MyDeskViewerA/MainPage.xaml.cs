@@ -211,10 +211,12 @@ namespace pl.elmetix.MyDeskViewerA
                        .ToString() ?? "0";
 
             // The server address refresh runs in the background without being awaited. Its
-            // exceptions are not observed here, and it may finish after the first connect attempt.
+            // exceptions are not observed here, and it may finish after the first connect attempt;
+            // later connects use the refreshed address.
             _ = Task.Run(async () =>
             {
                 await net.refreshServerIPasync();
+                MainThread.BeginInvokeOnMainThread(() => Host = secData.serverIP);
 
                 await elog.log(
                     LogPrefix,
@@ -695,6 +697,9 @@ namespace pl.elmetix.MyDeskViewerA
                     try
                     {
                         var savedGroups = await LoadSavedPeerGroupsAsync(authenticatedUserId, peers, from);
+                        // A sign-out during the load has cleared the lists; they stay cleared.
+                        if (_authenticatedUserId != authenticatedUserId)
+                            return;
                         ApplyGroups(savedGroups);
                     }
                     catch (Exception ex)

@@ -553,6 +553,8 @@ namespace pl.elmetix.MyDeskViewerA
 
             var selected = new List<DeviceFileNode> { row.PhoneNode };
             var cts = new CancellationTokenSource();
+            // The token is taken now: FinishTransfer may dispose cts while the loop still runs.
+            var token = cts.Token;
             int transferId = NewTransferId();
             SetActiveTransfer(transferId, cts);
 
@@ -577,7 +579,7 @@ namespace pl.elmetix.MyDeskViewerA
 
                 foreach (var e in entries)
                 {
-                    cts.Token.ThrowIfCancellationRequested();
+                    token.ThrowIfCancellationRequested();
                     // Entry ids start at 1 within each transfer and are reused in the begin, chunk
                     // and end packets for the same entry.
                     int entryId = ++fileId;
@@ -592,8 +594,8 @@ namespace pl.elmetix.MyDeskViewerA
                             long offset = 0;
                             while (true)
                             {
-                                cts.Token.ThrowIfCancellationRequested();
-                                int read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length), cts.Token);
+                                token.ThrowIfCancellationRequested();
+                                int read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length), token);
                                 if (read <= 0) break;
                                 await _svc.SendFileManagerPacketAsync(
                                     FileManagerProtocol.BuildChunk(transferId, entryId, offset, buffer.AsSpan(0, read)),
@@ -807,10 +809,10 @@ namespace pl.elmetix.MyDeskViewerA
                 // to a phone-to-remote send, where the remote's end packet is the confirmation.
                 if (transferId != Volatile.Read(ref _activeTransferId)) return;
 
-                // When the transfer ends without cancellation, open phone streams are flushed and
-                // closed before the reply is sent. That reply is built with the second argument
-                // true, while the sending path passes false there. A send failure is ignored so
-                // the local state still finishes.
+                // Open phone streams are flushed and closed either way; when the transfer ends
+                // without cancellation, that happens before the reply is sent. That reply is built
+                // with the second argument true, while the sending path passes false there. A send
+                // failure is ignored so the local state still finishes.
                 if (!cancelled)
                 {
                     await DisposeIncomingAsync();
@@ -822,6 +824,8 @@ namespace pl.elmetix.MyDeskViewerA
                     }
                     catch { }
                 }
+                else
+                    await DisposeIncomingAsync();
 
                 if (!string.IsNullOrWhiteSpace(message))
                     await elog.log(LogPrefix, nameof(HandlePacketAsync), "Remote transfer result success=" + success + ", message=" + message, false);

@@ -123,7 +123,8 @@ public sealed partial class SessionPage : ContentPage
     private long _lastClipboardSendMs;
     private int _clipboardApplyBusy;
     /// <summary>
-    /// Allows one automatic full refresh per connection; ReconnectSessionAsync resets it to 0.
+    /// Allows one automatic full refresh per connection; ReconnectSessionAsync and each
+    /// desktop-switch reconnect attempt reset it to 0.
     /// </summary>
     private int _fullRefreshKickStarted;
     /// <summary>
@@ -1143,11 +1144,16 @@ public sealed partial class SessionPage : ContentPage
                 }
 
                 long now = Environment.TickCount64;
-                // Moves are throttled to about one every 16 ms. Skipped steps still updated
-                // _tpLastVx/_tpLastVy above, so their distance is lost instead of added to the
-                // next move.
+                // Moves are throttled to about one every 16 ms. A skipped step takes back its update
+                // of _tpLastVx/_tpLastVy and of the move sum above, so its distance is added to the
+                // next move instead of being lost.
                 if (now - _lastMoveMs < 16)
+                {
+                    _tpLastVx -= dvx;
+                    _tpLastVy -= dvy;
+                    _tpSumAbsMove -= Math.Abs(dvx) + Math.Abs(dvy);
                     return;
+                }
 
                 _lastMoveMs = now;
 
@@ -1258,6 +1264,12 @@ public sealed partial class SessionPage : ContentPage
                 if (isDoubleTap)
                     SetStatus("Double click");
             }
+        }
+        catch (Exception ex)
+        {
+            // A failed send ends this touch's handling; the touch handler that awaits this is
+            // async void.
+            await global::elmetix.elog.log(elogPrefix, from, ex.Message, false, nameof(HandleCanvasTouchAsync));
         }
         finally
         {
@@ -1415,7 +1427,7 @@ public sealed partial class SessionPage : ContentPage
 
     /// <summary>
     /// Sends one full-screen refresh request 350 ms after session accept, at most once per
-    /// connection. The flag is reset only by ReconnectSessionAsync.
+    /// connection. The flag is reset by ReconnectSessionAsync and the desktop-switch reconnect.
     /// </summary>
     private void StartFullRefreshKick([System.Runtime.CompilerServices.CallerMemberName] string from = "")
     {
@@ -1552,24 +1564,32 @@ public sealed partial class SessionPage : ContentPage
 
         _kbPrev = newText;
 
-        if (newText.Length > oldText.Length && newText.StartsWith(oldText, StringComparison.Ordinal))
+        try
         {
-            string added = newText[oldText.Length..];
-            if (!string.IsNullOrEmpty(added))
-                await _svc.SendTextAsync(added, nameof(OnKbTextChanged));
-            return;
-        }
-
-        if (newText.Length < oldText.Length && oldText.StartsWith(newText, StringComparison.Ordinal))
-        {
-            int backs = oldText.Length - newText.Length;
-            for (int i = 0; i < backs; i++)
+            if (newText.Length > oldText.Length && newText.StartsWith(oldText, StringComparison.Ordinal))
             {
-                // 0x08 is VK_BACK, sent as a down/up pair for each removed character. Example:
-                // "hello" to "he" sends 3 backspaces.
-                await _svc.SendKeyAsync(0x08, true, nameof(OnKbTextChanged));
-                await _svc.SendKeyAsync(0x08, false, nameof(OnKbTextChanged));
+                string added = newText[oldText.Length..];
+                if (!string.IsNullOrEmpty(added))
+                    await _svc.SendTextAsync(added, nameof(OnKbTextChanged));
+                return;
             }
+
+            if (newText.Length < oldText.Length && oldText.StartsWith(newText, StringComparison.Ordinal))
+            {
+                int backs = oldText.Length - newText.Length;
+                for (int i = 0; i < backs; i++)
+                {
+                    // 0x08 is VK_BACK, sent as a down/up pair for each removed character. Example:
+                    // "hello" to "he" sends 3 backspaces.
+                    await _svc.SendKeyAsync(0x08, true, nameof(OnKbTextChanged));
+                    await _svc.SendKeyAsync(0x08, false, nameof(OnKbTextChanged));
+                }
+                return;
+            }
+        }
+        catch (Exception ex)
+        {
+            await global::elmetix.elog.log(elogPrefix, nameof(OnKbTextChanged), ex.Message, false, nameof(OnKbTextChanged));
             return;
         }
 
@@ -2125,6 +2145,8 @@ public sealed partial class SessionPage : ContentPage
                 // stream that was still warming up on the lock screen from being
                 // treated as already successful.
                 ResetDesktopSwitchSessionAcceptedSignal();
+                // Each attempt is a new connection, which gets its own full refresh once accepted.
+                Interlocked.Exchange(ref _fullRefreshKickStarted, 0);
 
                 bool connectionStarted = false;
 
@@ -2154,7 +2176,9 @@ public sealed partial class SessionPage : ContentPage
                         nameof(DesktopSwitchReconnectLoopAsync));
                 }
 
-                if (!connectionStarted)
+                // A close during the connect call cancels ct; the connection it opened is dropped
+                // too, and the delay below then ends the loop.
+                if (!connectionStarted || ct.IsCancellationRequested)
                 {
                     try
                     {
@@ -2923,7 +2947,18 @@ public sealed partial class SessionPage : ContentPage
 
     private async void EnterButton_Clicked(object sender, EventArgs e) { await SendEnterAsync("EnterButton"); }
 
-    private async void ConsoleButton_Clicked(object sender, EventArgs e) { await SendRemoteSystemActionAsync(RemoteSystemAction.ConsoleAdmin, "ConsoleButton"); }
+    private async void ConsoleButton_Clicked(object sender, EventArgs e)
+    {
+        try
+        {
+            await SendRemoteSystemActionAsync(RemoteSystemAction.ConsoleAdmin, "ConsoleButton");
+        }
+        catch (Exception ex)
+        {
+            SetStatus("Remote tool action failed");
+            await global::elmetix.elog.log(elogPrefix, nameof(ConsoleButton_Clicked), ex.ToString(), false, nameof(ConsoleButton_Clicked));
+        }
+    }
 
     private async void QualityButton_Clicked(object sender, EventArgs e) { await ShowQualitySelectionAsync("QualityButton"); }
 

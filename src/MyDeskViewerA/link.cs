@@ -558,7 +558,9 @@ namespace pl.elmetix.MyDeskViewerA
                 return;
             }
 
-            if (_touches.Count == 0)
+            // With fewer than two fingers down the pinch is over, so a finger placed again starts
+            // a new baseline.
+            if (_touches.Count < 2)
                 _pinchInProgress = false;
 
             if (_suppressRemoteTouch)

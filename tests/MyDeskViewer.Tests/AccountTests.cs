@@ -18,7 +18,8 @@ public class AccountTests(BackendFixture backend)
     public void Password_sign_in_is_kept_across_a_restart_until_sign_out()
     {
         var data = PhoneRun.NewDataDir();
-        var signIn = PhoneRun.Run(data, SignInAsAnn);
+        // A stale built-in control server address: the list follows the address the name resolves to.
+        var signIn = PhoneRun.Run(new() { ["MYDESK_SERVER_IP"] = "127.0.0.2" }, data, SignInAsAnn);
         Assert.DoesNotContain("timeout waiting", signIn);
         Assert.Contains("ann@example.test\n  [Sign out]", signIn.Replace("\r", ""));
 

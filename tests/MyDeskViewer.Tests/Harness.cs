@@ -35,7 +35,10 @@ public static class PhoneRun
 
     public static string NewDataDir() => Directory.CreateTempSubdirectory("phone-").FullName;
 
-    public static string Run(string dataDir, params string[] commands)
+    public static string Run(string dataDir, params string[] commands) => Run([], dataDir, commands);
+
+    /// <summary>As above, with these settings (environment variables) for the phone.</summary>
+    public static string Run(Dictionary<string, string> settings, string dataDir, params string[] commands)
     {
         var file = Path.Combine(dataDir, "commands.txt");
         File.WriteAllLines(file, commands.Append("quit"));
@@ -44,6 +47,7 @@ public static class PhoneRun
             RedirectStandardOutput = true,
             RedirectStandardError = true
         };
+        foreach (var (name, value) in settings) start.Environment[name] = value;
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();

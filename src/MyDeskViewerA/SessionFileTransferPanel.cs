@@ -813,9 +813,9 @@ namespace pl.elmetix.MyDeskViewerA
                 // without cancellation, that happens before the reply is sent. That reply is built
                 // with the second argument true, while the sending path passes false there. A send
                 // failure is ignored so the local state still finishes.
+                await DisposeIncomingAsync();
                 if (!cancelled)
                 {
-                    await DisposeIncomingAsync();
                     try
                     {
                         await _svc.SendFileManagerPacketAsync(
@@ -824,8 +824,6 @@ namespace pl.elmetix.MyDeskViewerA
                     }
                     catch { }
                 }
-                else
-                    await DisposeIncomingAsync();
 
                 if (!string.IsNullOrWhiteSpace(message))
                     await elog.log(LogPrefix, nameof(HandlePacketAsync), "Remote transfer result success=" + success + ", message=" + message, false);

@@ -160,7 +160,7 @@ public sealed partial class SessionPage : ContentPage
     private bool _tpLongRightSent;
     private CancellationTokenSource _tpLongPressCts;
 
-    // v28: Hold left = zatrzymaj palec na ekranie, potem przesuwaj bez puszczania myszy.
+    // Hold left = zatrzymaj palec na ekranie, potem przesuwaj bez puszczania myszy.
     private CancellationTokenSource _tpLeftHoldCts;
     /// <summary>
     /// Set by the hold watcher after HoldLeftReadyMs of a still finger; the next move beyond
@@ -236,10 +236,10 @@ public sealed partial class SessionPage : ContentPage
     /// </summary>
     private const int MoveMinPx = 1;
     private const int ClipboardIntervalMs = 700;
-    // v40: nie spamujemy clipboard na każdy timer tick. Wysyłamy tylko
+    // Nie spamujemy clipboard na każdy timer tick. Wysyłamy tylko
     // po zmianie, z minimalnym odstępem, żeby nie blokować someidle/hello.
     private const int ClipboardMinSendIntervalMs = 500;
-    // v25: restore v22 behavior. Pulling Windows clipboard on every file picker can
+    // Pulling Windows clipboard on every file picker can
     // falsely look like "clipboard successfully transferred" even when the selected file was not copied.
     private const int RemoteClipboardRequestIntervalMs = 30000;
     /// <summary>
@@ -253,7 +253,7 @@ public sealed partial class SessionPage : ContentPage
     /// Watchdog limits in ms. FrameHardTimeoutMs is 3 minutes without a frame before disconnecting
     /// or reconnecting.
     /// </summary>
-    private const int FrameRefreshAfterMs = 12000; // v43: no stale-frame poll; only real hard timeout disconnect/reconnect.
+    private const int FrameRefreshAfterMs = 12000; // No stale-frame poll; only real hard timeout disconnect/reconnect.
     private const int FrameHardTimeoutMs = 180000;
     private const int InputRefreshDelayMs = 180;
     private const int ResumeReconnectAfterMs = 5000;
@@ -2392,7 +2392,7 @@ public sealed partial class SessionPage : ContentPage
 
     private static void WireWindowLifecycleEvents()
     {
-        // Lifecycle/reconnect tego widoku przenosimy do v7:
+        // Lifecycle/reconnect tego widoku:
         // przełączenie aplikacji tylko zawiesza UI, nie zrywa ręcznie sesji.
     }
 

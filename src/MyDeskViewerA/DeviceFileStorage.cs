@@ -1,7 +1,7 @@
 using Microsoft.Maui.ApplicationModel;
 using System.Linq;
 using AndroidUri = Android.Net.Uri;
-using AndroidContent = Android.Content.Intent;
+using AndroidIntent = Android.Content.Intent;
 using AndroidOS = Android.OS;
 
 namespace pl.elmetix.MyDeskViewerA;
@@ -67,7 +67,7 @@ internal sealed class DeviceFileStorage
         {
             // Tries the per-app settings screen first, then the general all-files screen if that
             // one cannot start.
-            var intent = new AndroidContent("android.settings.MANAGE_APP_ALL_FILES_ACCESS_PERMISSION");
+            var intent = new AndroidIntent("android.settings.MANAGE_APP_ALL_FILES_ACCESS_PERMISSION");
             intent.SetData(AndroidUri.Parse("package:" + activity.PackageName));
             Interlocked.Exchange(ref PickerOpen, 1);
             activity.StartActivity(intent);
@@ -79,7 +79,7 @@ internal sealed class DeviceFileStorage
         {
             try
             {
-                var intent = new AndroidContent("android.settings.MANAGE_ALL_FILES_ACCESS_PERMISSION");
+                var intent = new AndroidIntent("android.settings.MANAGE_ALL_FILES_ACCESS_PERMISSION");
                 Interlocked.Exchange(ref PickerOpen, 1);
                 activity.StartActivity(intent);
                 return Task.FromResult(true);

@@ -803,18 +803,17 @@ namespace pl.elmetix.MyDeskViewerA
             }
             else if (type == TransferEndPacket)
             {
-                if (!FileManagerProtocol.TryReadTransferEnd(packet, p, out int transferId, out bool cancelled, out bool success, out string message))
+                if (!FileManagerProtocol.TryReadTransferEnd(packet, p, out int transferId, out bool acknowledgement, out bool success, out string message))
                     return;
                 // This is checked against the active id rather than _incoming, so it also applies
                 // to a phone-to-remote send, where the remote's end packet is the confirmation.
                 if (transferId != Volatile.Read(ref _activeTransferId)) return;
 
-                // Open phone streams are flushed and closed either way; when the transfer ends
-                // without cancellation, that happens before the reply is sent. That reply is built
-                // with the second argument true, while the sending path passes false there. A send
-                // failure is ignored so the local state still finishes.
+                // Open phone streams are flushed and closed either way; when the packet is not
+                // itself an acknowledgement, that happens before the acknowledgement is sent back.
+                // A send failure is ignored so the local state still finishes.
                 await DisposeIncomingAsync();
-                if (!cancelled)
+                if (!acknowledgement)
                 {
                     try
                     {

@@ -152,7 +152,7 @@ public sealed partial class SessionPage : ContentPage
     private int _forceNextRemoteClipboardApply;
 
     /// <summary>
-    /// Per-gesture touch state. It is reset on every Started event and read by the hold and
+    /// Per-gesture touch state. It is reset on every Pressed event and read by the hold and
     /// long-press watchers running on the thread pool.
     /// </summary>
     private bool _tpDown;
@@ -1064,7 +1064,7 @@ public sealed partial class SessionPage : ContentPage
             await EnsureInteractiveSessionAsync(from);
 
             // Without a session, remote size or a laid-out view, touches are dropped, including
-            // Started, so no gesture state is kept for them.
+            // Pressed, so no gesture state is kept for them.
             if (_svc.CurrentSid <= 0)
                 return;
 

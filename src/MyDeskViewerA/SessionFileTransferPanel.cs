@@ -20,13 +20,13 @@ namespace pl.elmetix.MyDeskViewerA
     {
         private const string LogPrefix = "SessionFileTransferPanel.cs";
 
-        private const byte BrowseResponsePacket = 101;
-        private const byte TransferStartPacket = 103;
-        private const byte EntryBeginPacket = 104;
-        private const byte ChunkPacket = 105;
-        private const byte EntryEndPacket = 106;
-        private const byte TransferEndPacket = 107;
-        private const byte CancelPacket = 108;
+        private const byte BrowseResponsePacket = FileManagerProtocol.BrowseResponse;
+        private const byte TransferStartPacket = FileManagerProtocol.TransferStart;
+        private const byte EntryBeginPacket = FileManagerProtocol.EntryBegin;
+        private const byte ChunkPacket = FileManagerProtocol.Chunk;
+        private const byte EntryEndPacket = FileManagerProtocol.EntryEnd;
+        private const byte TransferEndPacket = FileManagerProtocol.TransferEnd;
+        private const byte CancelPacket = FileManagerProtocol.Cancel;
 
         private readonly eViewClientService _svc;
         private readonly DeviceFileStorage _phoneStorage;
@@ -575,7 +575,7 @@ namespace pl.elmetix.MyDeskViewerA
                 int fileId = 0;
                 // One 32 KB buffer is reused for every chunk. This relies on each chunk packet
                 // being built before the next read overwrites the buffer.
-                var buffer = new byte[32 * 1024];
+                var buffer = new byte[FileManagerProtocol.ChunkBytes];
 
                 foreach (var e in entries)
                 {

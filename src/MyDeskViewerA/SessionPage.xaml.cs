@@ -1827,7 +1827,7 @@ public sealed partial class SessionPage : ContentPage
         if (_blockInputButton is null)
             return;
 
-        _blockInputButton.Text = _remoteInputBlocked ? "Unblock input" : "Block input";
+        _blockInputButton.Text = _remoteInputBlocked ? RemoteAdminProtocol.UnblockLabel : RemoteAdminProtocol.BlockLabel;
         _blockInputButton.BackgroundColor = _remoteInputBlocked
             ? Color.FromArgb("#AA7A2020")
             : Color.FromArgb("#AA303030");

@@ -88,7 +88,7 @@ public static class UpdateIntegrity
 
             // A type-0 update also accepts a signature over the older form without the updateType
             // line, matching SignMetadataBase64, which signs type 0 in that older form.
-            return updateType == 0
+            return updateType == eViewUpdatePreference.Normal
                 && ecdsa.VerifyData(CanonicalMetadata(channel, appKind, fileName, version, sizeBytes, sha256), signature,
                     HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
         }
@@ -114,7 +114,7 @@ public static class UpdateIntegrity
         updateType = eViewUpdatePreference.Normalize(updateType);
         // Type 0 is signed in the older form so that verifiers using the overload without
         // updateType still accept it.
-        if (updateType == 0)
+        if (updateType == eViewUpdatePreference.Normal)
             return SignMetadataBase64(privateKey, channel, appKind, fileName, version, sizeBytes, sha256);
 
         return Convert.ToBase64String(privateKey.SignData(

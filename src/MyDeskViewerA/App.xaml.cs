@@ -51,12 +51,10 @@ public partial class App : Application
                     mmex.Message.Contains("FrameRenderer", StringComparison.OrdinalIgnoreCase))
                 {
                     var ex = e.Exception;
-                    var fulln = ex.GetType().FullName;
-                    var stackt = ex.StackTrace;
                     await elog.log(elogPrefix, nameof(App), "==== FCE MissingMethod ====");
-                    await elog.log(elogPrefix, nameof(App), fulln ?? "");
+                    await elog.log(elogPrefix, nameof(App), ex.GetType().FullName ?? "");
                     await elog.log(elogPrefix, nameof(App), ex.Message);
-                    await elog.log(elogPrefix, nameof(App), stackt ?? "");
+                    await elog.log(elogPrefix, nameof(App), ex.StackTrace ?? "");
                     if (ex.TargetSite is not null)
                     {
                         await elog.log(elogPrefix, nameof(App), $"TargetSite: {ex.TargetSite}");

@@ -780,8 +780,7 @@ public sealed partial class SessionPage : ContentPage
                         ? (success ? "Temporary files cleanup completed." : "Temporary files cleanup failed.")
                         : "Remote action failed.";
 
-                    if (action == RemoteSystemAction.CleanTempAdmin || !success)
-                        await DisplayAlert(action == RemoteSystemAction.CleanTempAdmin ? "Clean TMP result" : "Remote action failed", text, "OK");
+                    await DisplayAlert(action == RemoteSystemAction.CleanTempAdmin ? "Clean TMP result" : "Remote action failed", text, "OK");
                 }
             });
 

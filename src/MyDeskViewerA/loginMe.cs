@@ -168,7 +168,6 @@ public sealed class loginMe : ContentPage
                 "Starting MyDeskViewer account API update.");
 
             var session = await ApiSessionService.CreateGoogleSessionAsync(token.IdToken, lifetimeCancellationTokenSource.Token);
-            var userId = session.UserId;
 
             // Set before SetSuccess and the delay, so the finally block does not re-enable the
             // controls on a page that is about to close.
@@ -181,7 +180,7 @@ public sealed class loginMe : ContentPage
 
             await LogAsync(
                 nameof(SignInButton_Clicked),
-                $"MyDeskViewer sign-in completed. userId={userId}, email={identity.Email}.");
+                $"MyDeskViewer sign-in completed. userId={session.UserId}, email={identity.Email}.");
 
             // Keeps the success message visible briefly. If the page is cancelled during this
             // wait, the OperationCanceledException handler runs, but IsAuthenticated stays true.
@@ -294,8 +293,6 @@ public sealed class loginMe : ContentPage
                 password,
                 lifetimeCancellationTokenSource.Token);
 
-            var userId = session.UserId;
-
             IsAuthenticated = true;
             AuthenticatedUserId = session.UserId;
             AuthenticatedEmail = session.Email;
@@ -306,7 +303,7 @@ public sealed class loginMe : ContentPage
 
             await LogAsync(
                 nameof(PasswordSignInAsync),
-                $"Password sign-in completed. userId={userId}, email={session.Email}.");
+                $"Password sign-in completed. userId={session.UserId}, email={session.Email}.");
 
             await Task.Delay(500, lifetimeCancellationTokenSource.Token);
             await CompleteAsync(true);

@@ -20,14 +20,6 @@ namespace pl.elmetix.MyDeskViewerA
     {
         private const string LogPrefix = "SessionFileTransferPanel.cs";
 
-        private const byte BrowseResponsePacket = FileManagerProtocol.BrowseResponse;
-        private const byte TransferStartPacket = FileManagerProtocol.TransferStart;
-        private const byte EntryBeginPacket = FileManagerProtocol.EntryBegin;
-        private const byte ChunkPacket = FileManagerProtocol.Chunk;
-        private const byte EntryEndPacket = FileManagerProtocol.EntryEnd;
-        private const byte TransferEndPacket = FileManagerProtocol.TransferEnd;
-        private const byte CancelPacket = FileManagerProtocol.Cancel;
-
         private readonly eViewClientService _svc;
         private readonly DeviceFileStorage _phoneStorage;
         private readonly ObservableCollection<BrowserRow> _rows = new ObservableCollection<BrowserRow>();
@@ -702,7 +694,7 @@ namespace pl.elmetix.MyDeskViewerA
             int p = 1;
             byte type = packet[0];
 
-            if (type == BrowseResponsePacket)
+            if (type == FileManagerProtocol.BrowseResponse)
             {
                 if (!FileManagerProtocol.TryReadBrowseResponse(packet, p,
                     out int requestId, out string path, out bool done, out var entries))
@@ -746,7 +738,7 @@ namespace pl.elmetix.MyDeskViewerA
                 return;
             }
 
-            if (type == TransferStartPacket)
+            if (type == FileManagerProtocol.TransferStart)
             {
                 if (!FileManagerProtocol.TryReadTransferStart(packet, p, out int id, out long total, out int items, out _))
                     return;
@@ -755,7 +747,7 @@ namespace pl.elmetix.MyDeskViewerA
                 transfer.TotalBytes = total;
                 UpdateProgress("Receiving", "Starting...", 0, total);
             }
-            else if (type == EntryBeginPacket)
+            else if (type == FileManagerProtocol.EntryBegin)
             {
                 if (!FileManagerProtocol.TryReadEntryBegin(packet, p,
                     out int transferId, out int entryId, out bool dir, out long size, out string rel))
@@ -775,7 +767,7 @@ namespace pl.elmetix.MyDeskViewerA
                 if (stream != null) transfer.Streams[entryId] = stream;
                 UpdateProgress("Receiving", rel, transfer.ReceivedBytes, transfer.TotalBytes);
             }
-            else if (type == ChunkPacket)
+            else if (type == FileManagerProtocol.Chunk)
             {
                 if (!FileManagerProtocol.TryReadChunk(packet, p, out int transferId, out int entryId, out long offset, out var data))
                     return;
@@ -791,7 +783,7 @@ namespace pl.elmetix.MyDeskViewerA
                 transfer.ReceivedBytes += data.Count;
                 UpdateProgress("Receiving", "File data", transfer.ReceivedBytes, transfer.TotalBytes);
             }
-            else if (type == EntryEndPacket)
+            else if (type == FileManagerProtocol.EntryEnd)
             {
                 if (!FileManagerProtocol.TryReadEntryEnd(packet, p, out int transferId, out int entryId)) return;
                 var transfer = _incoming;
@@ -801,7 +793,7 @@ namespace pl.elmetix.MyDeskViewerA
                 if (transfer.Streams.Remove(entryId, out Stream stream))
                     await stream.DisposeAsync();
             }
-            else if (type == TransferEndPacket)
+            else if (type == FileManagerProtocol.TransferEnd)
             {
                 if (!FileManagerProtocol.TryReadTransferEnd(packet, p, out int transferId, out bool acknowledgement, out bool success, out string message))
                     return;
@@ -829,7 +821,7 @@ namespace pl.elmetix.MyDeskViewerA
 
                 FinishTransfer(success ? "Transfer completed" : "Transfer failed", success);
             }
-            else if (type == CancelPacket)
+            else if (type == FileManagerProtocol.Cancel)
             {
                 if (!FileManagerProtocol.TryReadCancel(packet, p, out int transferId)) return;
                 if (transferId != Volatile.Read(ref _activeTransferId)) return;

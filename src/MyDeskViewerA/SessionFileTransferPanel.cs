@@ -917,8 +917,11 @@ namespace pl.elmetix.MyDeskViewerA
 
             // A total of zero or less shows 0 instead of dividing by zero.
             double p = total <= 0 ? 0 : Math.Clamp(done / (double)total, 0, 1);
+            // A handler that resumes after its transfer has finished must not cover the final text.
+            int transferId = Volatile.Read(ref _activeTransferId);
             MainThread.BeginInvokeOnMainThread(() =>
             {
+                if (transferId == 0 || transferId != Volatile.Read(ref _activeTransferId)) return;
                 _progress.Progress = p;
                 _statusLabel.Text = action + ": " + item + "  " + FormatBytes(done) + " / " + FormatBytes(total);
             });
